@@ -305,46 +305,13 @@ namespace EnemyHudRework
 
 #region hide at full HP
 
-        private sealed class HealthSample
-        {
-            public float LastHp, SeenAt, ShowUntil, ParryUntil;
-            public float TrailBeforeShare;
-            public bool TrailSeedPending;
-            public float TrailSeedUntil;
-            /// <summary>
-            /// The large negative default means there is no pending local hit at start, since no
-            /// real time value is that low.
-            /// </summary>
-            public float PendingLocalHitUntil = -999f;
-        }
 
-        /// <summary>
-        /// This prefix runs before the game's own LateUpdate creates or removes huds, so health is
-        /// sampled before the hud shows up. That lets the first hit on a full-health creature be
-        /// noticed.
-        /// </summary>
-        [HarmonyPatch(typeof(EnemyHud), "LateUpdate")]
-        private static class WatchHealthBeforeHudCreation
-        {
-            private static void Prefix()
-            { Instance?.SampleHealthForVisibility(); }
-        }
 
 #endregion
 
 
 #region critical flash
 
-        private sealed class HealthOutline
-        {
-            /// <summary>
-            /// These defaults put the flash window in the past, so nothing flashes until a hit sets
-            /// real times.
-            /// </summary>
-            public float StartsAt = -999f;
-            public float EndsAt = -999f;
-            public float ObservedCriticalUntil = -999f;
-        }
 
 #endregion
 
@@ -379,15 +346,10 @@ namespace EnemyHudRework
         private static readonly Dictionary<LocalKey, long> LocalLongs = new Dictionary<LocalKey, long>();
         private static readonly Dictionary<LocalKey, int> LocalInts = new Dictionary<LocalKey, int>();
         private struct LocalKey : IEquatable<LocalKey>
-        { public ZDOID Id; public int Key; public bool Equals(LocalKey o) { return Id == o.Id && Key == o.Key; } public override bool Equals(object o) { if (o is LocalKey) { LocalKey a = (LocalKey)o; return Equals(a); } return false; } public override int GetHashCode() { return Id.GetHashCode() * 397 ^ Key; } }
+        { public ZDOID Id; public int Key; public bool Equals(LocalKey o) { return Id == o.Id && Key == o.Key; } }
 
 #region status icons
 
-        /// <summary>
-        /// All five slots follow StatusHashes, StatusIcon and StatusKind by index. A Mask or Layout
-        /// of minus one, and a Revision at the maximum value, force the first refresh.
-        /// </summary>
-        private sealed class StatusUi { public RectTransform Root; public readonly Image[] Icons = new Image[5], Fills = new Image[5]; public uint Revision = uint.MaxValue; public int Mask = -1, Layout = -1; }
 
         private static readonly int StatusKey = "orrin.enemyhud.status".GetStableHashCode();
         /// <summary>
@@ -413,12 +375,6 @@ namespace EnemyHudRework
         private static readonly int[] TooltipKinds = { 0, 1, 2, 3, 4, 5, 6, 7 };
         private static readonly AccessTools.FieldRef<GameObject> TooltipObject = AccessTools.StaticFieldRefAccess<GameObject>(AccessTools.Field(typeof(UITooltip), "m_tooltip"));
 
-        [HarmonyPatch(typeof(UITooltip), "UpdateTextElements")]
-        private static class TooltipTextPatch
-        {
-            private static void Postfix()
-            { Instance?.DecorateTooltip(); }
-        }
 
 #endregion
 

@@ -536,6 +536,57 @@ namespace EnemyHudRework {
             public bool Equals(LocalKey o) {
                 return Id == o.Id && Key == o.Key;
             }
+            public override bool Equals(object o) { if (o is LocalKey) { LocalKey a = (LocalKey)o; return Equals(a); } return false; }
+            public override int GetHashCode() { return Id.GetHashCode() * 397 ^ Key; }
+        }
+
+        private sealed class HealthSample
+        {
+            public float LastHp, SeenAt, ShowUntil, ParryUntil;
+            public float TrailBeforeShare;
+            public bool TrailSeedPending;
+            public float TrailSeedUntil;
+            /// <summary>
+            /// The large negative default means there is no pending local hit at start, since no
+            /// real time value is that low.
+            /// </summary>
+            public float PendingLocalHitUntil = -999f;
+        }
+
+        /// <summary>
+        /// This prefix runs before the game's own LateUpdate creates or removes huds, so health is
+        /// sampled before the hud shows up. That lets the first hit on a full-health creature be
+        /// noticed.
+        /// </summary>
+        [HarmonyPatch(typeof(EnemyHud), "LateUpdate")]
+        private static class WatchHealthBeforeHudCreation
+        {
+            private static void Prefix()
+            { Instance?.SampleHealthForVisibility(); }
+        }
+
+        private sealed class HealthOutline
+        {
+            /// <summary>
+            /// These defaults put the flash window in the past, so nothing flashes until a hit sets
+            /// real times.
+            /// </summary>
+            public float StartsAt = -999f;
+            public float EndsAt = -999f;
+            public float ObservedCriticalUntil = -999f;
+        }
+
+        /// <summary>
+        /// All five slots follow StatusHashes, StatusIcon and StatusKind by index. A Mask or Layout
+        /// of minus one, and a Revision at the maximum value, force the first refresh.
+        /// </summary>
+        private sealed class StatusUi { public RectTransform Root; public readonly Image[] Icons = new Image[5], Fills = new Image[5]; public uint Revision = uint.MaxValue; public int Mask = -1, Layout = -1; }
+
+        [HarmonyPatch(typeof(UITooltip), "UpdateTextElements")]
+        private static class TooltipTextPatch
+        {
+            private static void Postfix()
+            { Instance?.DecorateTooltip(); }
         }
 
         static readonly int[] WeakOrder = {

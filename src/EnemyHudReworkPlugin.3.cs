@@ -228,7 +228,7 @@ namespace EnemyHudRework
         /// Each pair found is applied in turn, so when several exist the last one found wins. A
         /// pair with a null section is skipped.
         /// </summary>
-        private ConfigEntry<T> Bind<T>(string section, string key, T value, string description, AcceptableValueBase range, Func<bool> readOnly, params string[] oldLocations)
+        private ConfigEntry<T> Bind<T>(string section, string key, T value, string description, AcceptableValueBase range = null, Func<bool> readOnly = null, params string[] oldLocations)
         {
             ConfigEntry<T> entry = Config.Bind(section, key, value, new ConfigDescription(description, range, new ConfigurationManagerAttributes { Order = _order, ReadOnlyProvider = readOnly }));
             // Each bind lowers Order, so entries keep their bind order within a section in the

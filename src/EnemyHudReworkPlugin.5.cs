@@ -4,9 +4,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.UI;
-using UnityEngine.Audio;
-using UnityEngine.SceneManagement;
-using UnityEngine.EventSystems;
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
@@ -861,8 +858,8 @@ namespace EnemyHudRework
             _farHover.Value = mine;
             _tooltipIcons.Value = mine;
             _hitResponse.Value = mine;
-            _immunityShow.Value = mine ? ImmunityShow.Simple : ImmunityShow.Off;
-            _limitedMode.Value = mine ? WeaponFocus.Simple : WeaponFocus.Off;
+            _immunityShow.Value = mine ? ImmunityShow.Notable : ImmunityShow.Off;
+            _limitedMode.Value = mine ? WeaponFocus.Highlight : WeaponFocus.Off;
             // These get the same value in both presets, so hit predictions end up off and the
             // look-away delay at 0 after either preset.
             _dynamicMode.Value = false;

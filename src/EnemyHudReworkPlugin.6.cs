@@ -2,12 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using BepInEx;
-using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using HarmonyLib;
 using TMPro;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
 
@@ -154,7 +152,7 @@ namespace EnemyHudRework
             OnPresetDestroy();
             DestroyAllBossDps();
             DestroyVisibilityOptions();
-            if (_harmony != null) _harmony.UnpatchSelf();
+            if (_harmony != null) _harmony.UnpatchAll(_harmony.Id);
             Instance = null;            
         }
 
@@ -188,7 +186,7 @@ namespace EnemyHudRework
                 Ai = character.GetComponent<BaseAI>(),
                 Gui = gui,
                 HudRecord = hudRecord,
-                Kind = character.IsBoss() ? HudKind.Boss : character.IsPlayer() ? HudKind.Player : HudKind.World
+                Kind = character.IsBoss() ? HudKind.Boss : character.IsPlayer() ? HudKind.Player : HudKind.Enemy
             };
 
             // Original positions, sizes and colors are captured here, before any Apply step below
@@ -244,7 +242,7 @@ namespace EnemyHudRework
             // This runs before CreateHealthValue, so a level number created here takes the name's
             // font rather than the health value's.
             ApplyLevelStars(state, character);
-            if (state.Kind == HudKind.World || state.Kind == HudKind.Player)
+            if (state.Kind == HudKind.Enemy || state.Kind == HudKind.Player)
             {
                 CreateStaggerBar(state);
                 state.Bubble = CreateWorldBubble(state);
@@ -257,7 +255,7 @@ namespace EnemyHudRework
             SetupEnhancedEffects(state);
             CaptureNativePalette(state);
             ApplyHealthBarScale(state);
-            if (state.Kind == HudKind.World || state.Kind == HudKind.Player)
+            if (state.Kind == HudKind.Enemy || state.Kind == HudKind.Player)
                 ApplyStaggerPosition(state);
             if (state.Kind == HudKind.Boss)
                 ApplyBossNameColor(state);
@@ -561,7 +559,7 @@ namespace EnemyHudRework
                 if (state.Kind == HudKind.Player && crosshairPlayer != null
                     && (object)state.Character == crosshairPlayer)
                     state.LastAimedAt = now;
-                if (state.Kind == HudKind.World)
+                if (state.Kind == HudKind.Enemy)
                 {
                     GuardLevelStars(state);
                     UpdateStatusName(state, isEnemy);
@@ -571,7 +569,7 @@ namespace EnemyHudRework
                     ApplyBossNameColor(state);
                 }
 
-                if (state.Kind == HudKind.World || state.Kind == HudKind.Player)
+                if (state.Kind == HudKind.Enemy || state.Kind == HudKind.Player)
                 {
                     ApplyStaggerPosition(state);
                     UpdateStaggerBar(state, isEnemy, dt);
@@ -634,7 +632,7 @@ namespace EnemyHudRework
 
         private void UpdateStatusName(EnemyUiState state, bool isEnemy)
         {
-            if (state == null || state.Kind != HudKind.World) return;
+            if (state == null || state.Kind != HudKind.Enemy) return;
 
             if (state.NameText != null)
             {

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
-using GUIFramework;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
@@ -1049,8 +1048,8 @@ namespace EnemyHudRework
             _keepNameplatesOnScreen.Value = enabled;
             _showOnDamage.Value = enabled;
             _criticalHitFlash.Value = enabled;
-            _enemyIconShow.Value = enabled ? EnemyHudReworkPlugin.IconShow.Always : EnemyHudReworkPlugin.IconShow.Never;
-            _bossIconShow.Value = enabled ? EnemyHudReworkPlugin.IconShow.Always : EnemyHudReworkPlugin.IconShow.Never;
+            _enemyIconShow.Value = enabled ? EnemyHudReworkPlugin.IconShow.Both : EnemyHudReworkPlugin.IconShow.Off;
+            _bossIconShow.Value = enabled ? EnemyHudReworkPlugin.IconShow.Both : EnemyHudReworkPlugin.IconShow.Off;
             // Font scales return to 1 whether the preset is being enabled or disabled.
             _hpFontScale.Value = 1f;
             _dpsFontScale.Value = 1f;

@@ -159,7 +159,7 @@ namespace EnemyHudRework
             return HoverTimer.Invoke(state.HudRecord) < hud.m_hoverShowDuration;
         }
 
-        private void SetupCriticalOutline(EnemyUiState state) { if (state?.HealthRect == null || state.Kind != EnemyKind.Normal) { return; } _healthOutlines[state] = new HealthOutline(); }
+        private void SetupCriticalOutline(EnemyUiState state) { if (state?.HealthRect == null || state.Kind != HudKind.Enemy) { return; } _healthOutlines[state] = new HealthOutline(); }
         private static void StartHealthFlash(HealthOutline outline) { outline.StartsAt = Time.unscaledTime; outline.EndsAt = outline.StartsAt + GetPlayerStaggerFlashDuration(); }
 
         private void MarkCriticalHit(Character c)
@@ -230,7 +230,7 @@ namespace EnemyHudRework
 
         private void UpdateViewportVisibility(EnemyUiState state)
         {
-            if (state == null || state.Gui == null || state.Kind != EnemyKind.Normal || state.Character == null) { return; }
+            if (state == null || state.Gui == null || state.Kind != HudKind.Enemy || state.Character == null) { return; }
             bool forced = ForceShowOnDamage(state.Character);
             if (!forced && !_keepNameplatesOnScreen.Value) { return; }
             bool hovered = HasNativeHoverVisibility(state);
@@ -318,7 +318,7 @@ namespace EnemyHudRework
                 if (_states.TryGetValue(c, out state) && state != null && state.Gui != null)
                 {
                     RevealOnHit(c, pair.Value);
-                    if (state.Kind == EnemyKind.Normal) { if (!state.Gui.activeSelf) { ApplyLevelStars(state, state.Character); } state.Gui.SetActive(true); UpdateViewportVisibility(state); }
+                    if (state.Kind == HudKind.Enemy) { if (!state.Gui.activeSelf) { ApplyLevelStars(state, state.Character); } state.Gui.SetActive(true); UpdateViewportVisibility(state); }
                 }
             }
         }
@@ -533,8 +533,8 @@ namespace EnemyHudRework
             ImmunityShow s = _immunityShow.Value;
             if (s == ImmunityShow.Off) { return false; }
             if (s == ImmunityShow.All) { return true; }
-            // The default mode hides immunities to the tool kinds pickaxe, chop and tool.
-            return !(kind == (int)DamageKind.Pickaxe || kind == (int)DamageKind.Chop || kind == (int)DamageKind.Tool);
+            // The default mode hides immunities to spirit and the tool kinds pickaxe and chop.
+            return !(kind == (int)DamageKind.Pickaxe || kind == (int)DamageKind.Chop || kind == (int)DamageKind.Spirit);
         }
 
         private bool RankShown(int rank, int kind, IconShow show)
