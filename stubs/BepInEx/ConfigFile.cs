@@ -35,6 +35,12 @@ namespace BepInEx.Configuration
 
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
+        // The bound entry at section and key, or null; for the host, as BepInEx's indexer.
+        public ConfigEntryBase this[string section, string key]
+        {
+            get { return _entries.Find(e => e.Definition.Equals(new ConfigDefinition(section, key))); }
+        }
+
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
             ConfigDefinition definition = new ConfigDefinition(section, key);
