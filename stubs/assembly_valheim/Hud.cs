@@ -44,6 +44,8 @@ public class Hud : MonoBehaviour
         m_staggerProgress = UiParts.Bar("stagger_progress", stagger, new Vector2(200f, 8f), new Color(1f, 1f, 1f, 1f), true);
         m_staggerProgress.m_smoothFill = true;
         m_staggerProgress.m_smoothSpeed = 2f;
+        // Stagger drains every frame; a change delay would hold the bar still.
+        m_staggerProgress.m_changeDelay = 0f;
     }
 
     private void OnDestroy()
