@@ -260,6 +260,9 @@ namespace EnemyHudRework
             if (state.Kind == HudKind.Boss)
                 ApplyBossNameColor(state);
             UpdateHealthValue(state);
+            // The game fills the bar only after ShowHud, so the next update lays the value out
+            // again against the real fill.
+            state.HpDrawn = false;
             SetupBossDps(state);
 
             // The state is registered only after every setup step has run.
