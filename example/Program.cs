@@ -1,5 +1,6 @@
 // The example: loads the plugin as BepInEx does, builds a small world (the local player, a
-// creature and a boss), steps frames, lands a hit and prints the nameplates under the HUD root.
+// creature, an ally and a boss), steps frames, lands a hit and prints the nameplates under the
+// HUD root.
 using System;
 using System.IO;
 using UnityEngine;
@@ -16,6 +17,11 @@ namespace EnemyHudRework.Example
                 Console.WriteLine("Config written: " + world.ConfigFilePath);
                 world.StartGame();
                 Character boar = world.SpawnCreature("Boar", new Vector3(0f, 0f, 4f), 120f, 5);
+                boar.SetHealth(87.3f); // the hit below leaves it at 57.3 of 120
+                boar.GetComponent<BaseAI>().SetAlerted(true);
+                Character wolf = world.SpawnCreature("Wolf", new Vector3(-2f, 0f, 4f), 80f);
+                wolf.SetTamed(true); // an ally
+                wolf.GetComponent<BaseAI>().SetAlerted(true);
                 world.SpawnCreature("Moder", new Vector3(3f, 0f, 8f), 500f, 1, true);
                 world.Step(10);
 

@@ -416,9 +416,9 @@ namespace EnemyHudRework
         {
             // Reveal caches must not survive either toggle: turning a mode off could
             // otherwise leak the icon area forever (nothing would ever hide it).
-            if (!_dynamicMode.Value && !_dynamicHp.Value && !_enemyAimFade.Value)
+            if (!_dynamicMode.Value && !_dynamicHp.Value && !_enemyAimFade.Value && !_farHover.Value)
             {
-                // When all three modes are off, the list is emptied so no entry is left to keep
+                // When all four modes are off, the list is emptied so no entry is left to keep
                 // the icon area revealed.
                 if (_lookedAway.Count > 0) _lookedAway.Clear();
                 _looked = lookedAt;
