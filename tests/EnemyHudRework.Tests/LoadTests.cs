@@ -1,5 +1,4 @@
 using System.IO;
-using System.Linq;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
@@ -29,7 +28,7 @@ namespace EnemyHudRework.Tests
             Assert.Contains(EnemyHudReworkPlugin.PluginGuid, Harmony.GetPatchInfo(showHud).Owners);
 
             World.UnloadPlugin();
-            Assert.False(Harmony.GetAllPatchedMethods().Any(m => Harmony.GetPatchInfo(m).Owners.Contains(EnemyHudReworkPlugin.PluginGuid)));
+            Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(EnemyHudReworkPlugin.PluginGuid));
             World.SpawnCreature("Neck", new Vector3(1f, 0f, 4f), 50f);
             World.Step(2);
             Assert.DoesNotContain(World.DescribeHud(), line => line.Contains("text=\"50\""));
