@@ -145,11 +145,6 @@ public class ZDO
         return m_owner == ZDOMan.GetSessionID();
     }
 
-    public long GetOwner()
-    {
-        return m_owner;
-    }
-
     // Hands the ZDO to a peer (this one: ZDOMan.GetSessionID(), or any other id).
     public void SetOwner(long uid)
     {

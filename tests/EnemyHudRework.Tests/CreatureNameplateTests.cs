@@ -39,7 +39,7 @@ namespace EnemyHudRework.Tests
         }
 
         // The awareness colour follows the side: an alerted enemy's name is pastel red, an
-        // alerted ally's pastel green.
+        // alerted ally's pastel green, an enemy that only has a target pastel yellow.
         [Fact]
         public void AwarenessColoursAlertedEnemyAndAllyApart()
         {
@@ -47,9 +47,12 @@ namespace EnemyHudRework.Tests
             World.StartGame();
             SpawnAlerted("Boar", new Vector3(0f, 0f, 4f), 120f);
             SpawnAlerted("Wolf", new Vector3(2f, 0f, 4f), 80f).SetTamed(true);
+            World.SpawnCreature("Neck", new Vector3(-2f, 0f, 4f), 50f).GetComponent<BaseAI>().SetTarget(World.LocalPlayer);
             World.Step(2);
             Assert.Equal((Color)new Color32(255, 122, 118, 255), NameColor("Boar"));
             Assert.Equal((Color)new Color32(131, 229, 167, 255), NameColor("Wolf"));
+            // Aware of the player but not alerted.
+            Assert.Equal((Color)new Color32(255, 229, 128, 255), NameColor("Neck"));
         }
 
         private Color NameColor(string name)

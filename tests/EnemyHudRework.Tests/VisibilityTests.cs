@@ -63,6 +63,22 @@ namespace EnemyHudRework.Tests
             Assert.True(Shown("Troll"));
             FrameLoop.Run(0.3f);
             Assert.False(Shown("Troll"));
+
+            // A parry of the troll's attack reveals it for 3 s too.
+            var shield = new ItemDrop.ItemData();
+            shield.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Shield;
+            shield.m_shared.m_timedBlockBonus = 2f;
+            World.LocalPlayer.GetInventory().AddItem(shield);
+            World.LocalPlayer.EquipItem(shield);
+            World.LocalPlayer.SetBlocking(true);
+            var attack = new HitData();
+            attack.m_damage.m_blunt = 10f;
+            attack.SetAttacker(troll);
+            World.LocalPlayer.Damage(attack);
+            World.Step();
+            Assert.True(Shown("Troll"));
+            FrameLoop.Run(3.1f);
+            Assert.False(Shown("Troll"));
         }
 
         // "Show far creatures you look at": a creature looked at 30 m away shows its plate, which
