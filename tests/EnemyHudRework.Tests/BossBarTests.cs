@@ -122,24 +122,5 @@ namespace EnemyHudRework.Tests
             hit.m_damage.m_slash = slash;
             target.Damage(hit);
         }
-
-        private ConfigEntry<T> Setting<T>(string section, string key, T value)
-        {
-            return World.Plugin.Config.Bind(section, key, value, (ConfigDescription)null);
-        }
-
-        // The active nameplate under the HUD root whose Name reads name.
-        private GameObject Plate(string name)
-        {
-            return World.EnemyHud.m_hudRoot.transform.Cast<Transform>()
-                .Where(t => t.gameObject.activeSelf && Text(t.gameObject, "Name") == name)
-                .Select(t => t.gameObject).FirstOrDefault();
-        }
-
-        private static string Text(GameObject plate, string child)
-        {
-            Transform t = plate.transform.Find(child);
-            return t != null && t.gameObject.activeSelf ? t.GetComponent<TMP_Text>().text : null;
-        }
     }
 }

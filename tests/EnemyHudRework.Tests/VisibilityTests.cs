@@ -12,11 +12,6 @@ namespace EnemyHudRework.Tests
         private static readonly Color Black = new Color(0f, 0f, 0f, 1f);
         private static readonly Color White = new Color(1f, 1f, 1f, 1f);
 
-        private void Set<T>(string section, string key, T value)
-        {
-            World.Plugin.Config.Bind(section, key, value, (ConfigDescription)null).Value = value;
-        }
-
         private void Hit(Character target, float slash, float backstabBonus = 1f)
         {
             var hit = new HitData { m_backstabBonus = backstabBonus };
@@ -25,21 +20,9 @@ namespace EnemyHudRework.Tests
             target.Damage(hit);
         }
 
-        // The nameplate over a character, found by its name text (null when it has none).
-        private Transform Plate(string name)
-        {
-            return World.EnemyHud.m_hudRoot.GetComponentsInChildren<TMPro.TMP_Text>(true)
-                .Where(t => t.gameObject.name == "Name" && t.text == name)
-                .Select(t => t.transform.parent).SingleOrDefault();
-        }
+        private bool Shown(string name) => Plate(name) != null;
 
-        private bool Shown(string name)
-        {
-            Transform plate = Plate(name);
-            return plate != null && plate.gameObject.activeSelf;
-        }
-
-        private Color Frame(string name) => Plate(name).Find("Health/darken").GetComponent<Image>().color;
+        private Color Frame(string name) => Plate(name).transform.Find("Health/darken").GetComponent<Image>().color;
 
         // J12: a creature past the game's 10 m shows its plate for 3 s after the player hits it;
         // a plate whose creature stands just past the screen's right edge is kept inside it.
@@ -54,7 +37,7 @@ namespace EnemyHudRework.Tests
             Assert.False(Shown("Troll"));
             Assert.True(World.Camera.WorldToScreenPoint(boar.GetTopPoint()).x > Screen.width);
             Assert.True(Shown("Boar"));
-            Assert.InRange(Plate("Boar").position.x, 0f, Screen.width - 8f);
+            Assert.InRange(Plate("Boar").transform.position.x, 0f, Screen.width - 8f);
 
             Hit(troll, 30f);
             World.Step();
@@ -88,7 +71,7 @@ namespace EnemyHudRework.Tests
         {
             World.LoadPlugin();
             World.StartGame();
-            Set("09 - Fine Tuning", "Hover delay", 1f);
+            Setting("09 - Fine Tuning", "Hover delay", 1f).Value = 1f;
             // In the middle of the view, at the crosshair's height.
             Character troll = World.SpawnCreature("Troll", new Vector3(0f, 0.6f, 30f), 120f);
             World.Step(2);
@@ -109,9 +92,9 @@ namespace EnemyHudRework.Tests
         public void HoverSettingsFollowTheCreatureLookedAt()
         {
             World.LoadPlugin();
-            Set("05 - Visibility", "Creature HP numbers only on hover", true);
-            Set("05 - Visibility", "Damage icons only on hover", true);
-            Set("05 - Visibility", "Fade creature nameplates unless hovered", true);
+            Setting("05 - Visibility", "Creature HP numbers only on hover", true).Value = true;
+            Setting("05 - Visibility", "Damage icons only on hover", true).Value = true;
+            Setting("05 - Visibility", "Fade creature nameplates unless hovered", true).Value = true;
             World.StartGame();
             Character boar = World.SpawnCreature("Boar", new Vector3(0f, 0.6f, 4f), 120f);
             Character neck = World.SpawnCreature("Neck", new Vector3(2f, 0f, 4f), 50f);
@@ -141,12 +124,12 @@ namespace EnemyHudRework.Tests
 
             Hit(boar, 10f, 3f);
             World.Step();
-            Assert.Equal("90", Plate("Boar").Find("HealthValue").GetComponent<TMPro.TMP_Text>().text);
+            Assert.Equal("90", Plate("Boar").transform.Find("HealthValue").GetComponent<TMPro.TMP_Text>().text);
             Assert.Equal(White, Frame("Boar"));
             FrameLoop.Run(1f);
             Assert.Equal(Black, Frame("Boar"));
 
-            Image neckFrame = Plate("Neck").Find("Health/darken").GetComponent<Image>();
+            Image neckFrame = Plate("Neck").transform.Find("Health/darken").GetComponent<Image>();
             Hit(neck, 10f, 3f);
             World.Step();
             Assert.Equal(Black, neckFrame.color);
