@@ -291,7 +291,12 @@ public sealed partial class EnemyHudReworkPlugin : BaseUnityPlugin
             return null;
         var star = row.GetComponent<Image>();
         if (star == null || star.sprite == null)
-            star = row.GetComponentInChildren<Image>(true);
+        {
+            star = null;
+            foreach (Transform child in row)
+                if ((star = child.GetComponentInChildren<Image>(true)) != null)
+                    break;
+        }
         return star != null ? star.rectTransform : null;
     }
 

@@ -719,6 +719,7 @@ namespace EnemyHudRework
         private ConfigEntry<bool> _syncStaggerForMultiplayer;
         private const float SyncInterval = 0.1f;
         private const float SyncMinimumDelta = 0.01f;
+        private const float FadedAlpha = 0.1f;
         private ConfigEntry<bool> _staggerBarEnabled;
 
         private ConfigEntry<bool> _dynamicHp;

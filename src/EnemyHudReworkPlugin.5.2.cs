@@ -424,7 +424,7 @@ namespace EnemyHudRework
                    || (_farHover != null && _farHover.Value && LookedAtRecently(state.Character, _lookAwayDelay.Value)));
             // A faded nameplate scales the original alpha rather than replacing it, so a group
             // that started below 1 stays proportionally dimmer.
-            float target = visible ? state.PlayerOriginalAlpha : state.PlayerOriginalAlpha * SyncInterval;
+            float target = visible ? state.PlayerOriginalAlpha : state.PlayerOriginalAlpha * FadedAlpha;
             if (group.alpha != target)
             {
                 group.alpha = target;
@@ -509,10 +509,10 @@ namespace EnemyHudRework
                 {
                     entry.Shown = frac;
                     entry.Layout = _layoutVersionStatic;
-                    // The left padding hides everything up to the current fill. For example, a
-                    // 200-pixel bar at 0.4 pads 80 pixels, leaving only the trail beyond the fill
-                    // visible.
-                    entry.Mask.padding = new Vector4(entry.Mask.rectTransform.rect.width * frac, 0f, 0f, 0f);
+                    // The right padding hides everything beyond the current fill. For example, a
+                    // 200-pixel bar at 0.4 pads 120 pixels, leaving none of the trail beyond the
+                    // fill visible.
+                    entry.Mask.padding = new Vector4(0f, 0f, entry.Mask.rectTransform.rect.width * (1f - frac), 0f);
                 }
             }
         }

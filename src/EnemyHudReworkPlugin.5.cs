@@ -676,8 +676,8 @@ namespace EnemyHudRework
                 : LookedAtRecently(state.Character, _dynamicHpDelay.Value) || ForceShowOnDamage(state.Character) ||
                   HasNativeHoverVisibility(state) ||
                   (_farHover != null && _farHover.Value && LookedAtRecently(state.Character, _lookAwayDelay.Value));
-            // The dimmed alpha is the remembered alpha scaled by SyncInterval.
-            float wanted = show ? state.PlayerOriginalAlpha : state.PlayerOriginalAlpha * SyncInterval;
+            // The dimmed alpha is the remembered alpha scaled by FadedAlpha.
+            float wanted = show ? state.PlayerOriginalAlpha : state.PlayerOriginalAlpha * FadedAlpha;
             if (target_group.alpha != wanted)
             {
                 target_group.alpha = wanted;
@@ -757,11 +757,11 @@ namespace EnemyHudRework
                 }
                 clip.Shown = fraction;
                 clip.Layout = _layoutVersionStatic;
-                // Left padding clips the slow strip from its left edge up to the current fraction.
-                // With a 100-unit-wide strip at 40% health, the first 40 units are hidden. It is
+                // Right padding clips the slow strip from the current fraction to its right edge.
+                // With a 100-unit-wide strip at 40% health, the last 60 units are hidden. It is
                 // recomputed only when the fraction or _layoutVersionStatic changes, since layout
                 // can change the width.
-                clip.Mask.padding = new Vector4(clip.Mask.rectTransform.rect.width * fraction, 0f, 0f, 0f);
+                clip.Mask.padding = new Vector4(0f, 0f, clip.Mask.rectTransform.rect.width * (1f - fraction), 0f);
             }
         }
 

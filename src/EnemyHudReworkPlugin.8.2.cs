@@ -464,9 +464,9 @@ public sealed partial class EnemyHudReworkPlugin : BaseUnityPlugin
             {
                 ui.Root.gameObject.SetActive(false);
             }
-            // -1 never equals a real mask, so turning the option back on always redraws instead of
-            // trusting stale icons.
-            if (ui != null) ui.Mask = -1; // relight from scratch when this comes back
+            // Neither value matches a real revision or mask, so turning the option back on always
+            // redraws instead of trusting stale icons.
+            if (ui != null) { ui.Revision = uint.MaxValue; ui.Mask = -1; } // relight from scratch when this comes back
             return;
         }
 

@@ -730,9 +730,9 @@ namespace EnemyHudRework
                     ui.Root.gameObject.SetActive(false);
                 }
 
-                // Forces the mask comparison below to differ on the next enabled pass, unless
-                // every one of 32 bits is set.
-                if (ui != null) ui.Mask = -1;
+                // Forces the revision and mask comparisons below to differ on the next enabled
+                // pass, unless every one of 32 bits is set.
+                if (ui != null) { ui.Revision = uint.MaxValue; ui.Mask = -1; }
                 return;
             }
 

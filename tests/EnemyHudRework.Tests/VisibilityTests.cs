@@ -107,6 +107,13 @@ namespace EnemyHudRework.Tests
             Assert.Single(hud, l => l.EndsWith("/Damage_fire/Fill color=(1, 0.55, 0.16, 1)"));
             Assert.Equal(1f, Plate("Boar").GetComponent<CanvasGroup>().alpha);
             Assert.Equal(0.1f, Plate("Neck").GetComponent<CanvasGroup>().alpha, 3);
+
+            // The faded plate's lagging trail (right of the current 40 %) is clipped.
+            neck.SetHealth(20f);
+            World.Step();
+            RectMask2D trail = Plate("Neck").transform.Find("Health/health_slow").GetComponent<RectMask2D>();
+            Assert.Equal(0f, trail.padding.x);
+            Assert.Equal(trail.rectTransform.rect.width * 0.6f, trail.padding.z, 3);
         }
 
         // J13: a backstab makes the frame of the creature's health bar flash white (through the
