@@ -234,7 +234,7 @@ namespace EnemyHudRework
             var down = -(Vector2)(native.localRotation * Vector3.up);
             // Example: a native height of 20 and a bar height of 10 give 10 + 8 + 5 = 23 units
             // between the centres.
-            var distance = height * 0.5f + 8f + barHeight * 0.5f;
+            var distance = height * 0.5f + HudBubbleGap + barHeight * 0.5f;
             rect.anchoredPosition = native.anchoredPosition + down * distance;
 
             // Notches are rebuilt from scratch for this bar, so old entries never mix in.
@@ -271,7 +271,7 @@ namespace EnemyHudRework
             _gpBase = _gpRoot != null ? _gpRoot.anchoredPosition : Vector2.zero;
             // The shift equals the bubble bar's height plus the same 8-unit gap used for
             // placement.
-            _gpShift = 8f + barHeight;
+            _gpShift = HudBubbleGap + barHeight;
             _hudBubbleTotal = 0f;
             _hudBubbleDamage = 0f;
         }

@@ -313,7 +313,7 @@ namespace EnemyHudRework
             float now = Time.realtimeSinceStartup;
             // No hit for 3 s ends the fight window, so the readout falls to 0 instead of keeping a
             // stale rate.
-            if (dps.Started && now - dps.LastHitTime >= 3f) dps.Started = false;
+            if (dps.Started && now - dps.LastHitTime >= DpsTimeoutSeconds) dps.Started = false;
 
             int value = CurrentDps(dps, now);
             bool suffix = _bossDpsMode.Value == "On + DPS";
@@ -355,7 +355,7 @@ namespace EnemyHudRework
             // Once the window reaches 3 s it is folded down to one second at the average rate, so
             // older hits stop dominating. Example: 900 damage over 3 s becomes Damage 300 with
             // StartTime one second before now, and reads 300 DPS if the last hit was just now.
-            if (duration >= 3f)
+            if (duration >= DpsNormalizeAfterSeconds)
             {
                 dps.StartTime = now - DpsMinimumWindowSeconds;
                 dps.Damage = duration > 0f ? (int)(dps.Damage / duration) : dps.Damage;
@@ -475,7 +475,7 @@ namespace EnemyHudRework
         internal void OnShieldChanged(SE_Shield se, bool ended)
         {
             // Without an owning character there is no ZDO to update and no HUD to refresh.
-            Character owner = se != null ? SeOwner((StatusEffect)se) : null;
+            Character owner = se != null ? SeOwner(se) : null;
             if (owner == null) return;
 
             // Popped means the bubble ended after taking more than it could hold. An ordinary
@@ -487,9 +487,9 @@ namespace EnemyHudRework
             // same clock. A pop lingers for BubblePopLinger seconds, and a ttl of 0 or less stores
             // 0, meaning no end. Example: ttl 60 with 15 s elapsed gives now + 45000.
             long until = popped ? WorldMillis() + (long)(BubblePopLinger * 1000f)
-                : (ended || ((StatusEffect)se).m_ttl <= 0f) ? 0L
-                : WorldMillis() + (long)(Mathf.Max(0f, ((StatusEffect)se).m_ttl
-                    - ((StatusEffect)se).GetDuration()) * 1000f);
+                : (ended || se.m_ttl <= 0f) ? 0L
+                : WorldMillis() + (long)(Mathf.Max(0f, se.m_ttl
+                    - se.GetDuration()) * 1000f);
 
             ZNetView view = owner.GetComponent<ZNetView>();
             // Only the ZDO owner writes the shared bubble state. Other peers only read it.
@@ -574,8 +574,7 @@ namespace EnemyHudRework
             if (man == null) return null;
             foreach (StatusEffect se in man.GetStatusEffects())
             {
-                SE_Shield shield = se as SE_Shield;
-                if (shield != null) return shield;
+                if (se is SE_Shield shield) return shield;
             }
             return null;
         }
