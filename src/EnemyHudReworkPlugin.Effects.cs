@@ -22,7 +22,7 @@ namespace EnemyHudRework
 
 		private void ShareOtherEffects(Character c, ZDO zdo, StatusEffect leaving, StatusEffect starting = null)
 		{
-			if (c is Player) { RebuildPlayerEffects((Player)c, zdo, leaving, starting); return; }
+			if (c is Player player) { RebuildPlayerEffects(player, zdo, leaving, starting); return; }
 			// the four effects with the lowest priority values, kept sorted ascending by insertion
 			int n = 0;
 			var se = c.GetSEMan();
@@ -43,15 +43,15 @@ namespace EnemyHudRework
 					// The shift stops at index 3, so when four are already kept the last one falls
 					// off to make room. With priorities 1, 3, 5, 7 kept, a new 4 lands in slot 2
 					// and 7 is dropped.
-					if (slot >= 4) continue; // less important than all four kept
-					for (int j = Mathf.Min(n, 3); j > slot; j--)
+					if (slot >= MaxOtherEffects) continue; // less important than all four kept
+					for (int j = Mathf.Min(n, MaxOtherEffects - 1); j > slot; j--)
 					{ _otherWork[j] = _otherWork[j - 1]; _otherPrio[j] = _otherPrio[j - 1]; }
 					_otherWork[slot] = hash; _otherPrio[slot] = pri;
-					if (n < 4) n++;
+					if (n < MaxOtherEffects) n++;
 				}
 			}
 			// about to be added: it counts even though it isn't on the list yet
-			if (starting != null && starting != leaving && CountsAsOther(starting, c) && n < 4)
+			if (starting != null && starting != leaving && CountsAsOther(starting, c) && n < MaxOtherEffects)
 			{
 				int hash = starting.NameHash();
 				bool dup = false;
@@ -61,7 +61,7 @@ namespace EnemyHudRework
 				// displaces one already chosen.
 				if (!dup) _otherWork[n++] = hash; // appended, never outranks one the list already has
 			}
-			for (int i = 0; i < 4; i++)
+			for (int i = 0; i < MaxOtherEffects; i++)
 			{
 				SetSharedInt(zdo, OtherKeys[i], i < n ? _otherWork[i] : 0);
 				// 0 is what clears a stale slot when the target has fewer effects now
@@ -86,7 +86,7 @@ namespace EnemyHudRework
 			// geometry only has to be redone when the ids or the layout actually changed
 			bool same = ui.Layout == _layoutVersion;
 			bool any = false;
-			for (int i = 0; i < 4; i++)
+			for (int i = 0; i < MaxOtherEffects; i++)
 			{
 				int hash = GetSharedInt(zdo, OtherKeys[i]);
 				if (hash != 0) any = true;
@@ -120,7 +120,7 @@ namespace EnemyHudRework
 			if (state.Kind == HudKind.Boss) icon = Mathf.Max(icon, healthRect.rect.height * 1.6f);
 			float step = icon + 2f; // 2px gap between icons
 			int x = 0;
-			for (int i = 0; i < 4; i++)
+			for (int i = 0; i < MaxOtherEffects; i++)
 			{
 				int hash = GetSharedInt(zdo, OtherKeys[i]);
 				var sprite = hash != 0 ? EffectIcon(hash) : null;
@@ -201,8 +201,7 @@ namespace EnemyHudRework
 			elapsed = 0f;
 			speed = 1f;
 			if (real == null || !real.isActiveAndEnabled || real.runtimeAnimatorController == null) return -1f;
-			float hold;
-			speed = PlaySpeed(c, real, out hold);
+			speed = PlaySpeed(c, real, out float hold);
 			var now = real.GetCurrentAnimatorStateInfo(0);
 			bool transition = real.IsInTransition(0);
 			AnimatorStateInfo target;
@@ -253,14 +252,14 @@ namespace EnemyHudRework
 				float t = 0f;
 				// Simulation is capped at 8 seconds. A stagger still running then returns hold + 8
 				// as a lower bound.
-				while (t < 8f)
+				while (t < ProbeLimit)
 				{
 					// one step per 60Hz render frame
 					a.Update(ProbeStep);
 					t += ProbeStep;
 					// The exit happened somewhere inside the last step, so half a frame is taken
 					// off. Exiting on the step that brings t to 0.5 returns hold + 0.4917.
-					if (!ProbeStaggering(a)) return hold + t - 0.5f * (1f / 60f);
+					if (!ProbeStaggering(a)) return hold + t - 0.5f * ProbeStep;
 				}
 				return hold + t;
 			}
@@ -309,8 +308,7 @@ namespace EnemyHudRework
 				else if (state.StaggerAnimator != null && now - state.StaggerChecked >= 0.1f)
 				{
 					state.StaggerChecked = now;
-					float hold;
-					float current = PlaySpeed(state.Character, state.StaggerAnimator, out hold);
+					float current = PlaySpeed(state.Character, state.StaggerAnimator, out _);
 					// Changes of 0.02 or less are ignored, and so is a near-zero new speed, which
 					// would blow up the rescale below.
 					if (Mathf.Abs(current - state.StaggerSpeed) > 0.02f && current > 0.01f)
@@ -529,7 +527,7 @@ namespace EnemyHudRework
 				hit.ApplyModifier(_baseBackstab);
 			if (staggering && !target.IsPlayer())
 				hit.ApplyModifier(2f);
-			hit.ApplyResistance(target.GetDamageModifiers(null), out var mod);
+			hit.ApplyResistance(target.GetDamageModifiers(null), out _);
 			if (Game.m_worldLevel > 0 && Game.instance)
 				hit.ApplyArmor(Game.m_worldLevel * Game.instance.m_worldLevelEnemyBaseAC);
 			if (Game.instance)

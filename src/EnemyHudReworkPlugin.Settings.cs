@@ -242,7 +242,7 @@ namespace EnemyHudRework
                     // key has still been removed.
                     try
                     {
-                        ((ConfigEntryBase)entry).SetSerializedValue(oldValue);
+                        entry.SetSerializedValue(oldValue);
                     }
                     catch (Exception)
                     {
@@ -396,12 +396,12 @@ namespace EnemyHudRework
 
         private void RevealOnHit(Character character, HealthSample sample)
         {
-            // Only states of Kind 0 with a GUI are revealed.
-            if (character == null || sample == null || !_states.TryGetValue(character, out EnemyUiState state) || state == null || state.Gui == null || state.Kind != 0)
+            // Only enemy states with a GUI are revealed.
+            if (character == null || sample == null || !_states.TryGetValue(character, out EnemyUiState state) || state == null || state.Gui == null || state.Kind != HudKind.Enemy)
             {
                 return;
             }
-            KeepShownByGame(state, 3f);
+            KeepShownByGame(state, DamageShowSeconds);
             // The 3 second reveal above applies to every hit. The trail seed, though, is used at
             // most once and cleared here.
             if (!sample.TrailSeedPending)
@@ -455,9 +455,9 @@ namespace EnemyHudRework
 
         private void RevealOnParry(Character character)
         {
-            if (character != null && _states.TryGetValue(character, out EnemyUiState state) && state != null && state.Kind == 0)
+            if (character != null && _states.TryGetValue(character, out EnemyUiState state) && state != null && state.Kind == HudKind.Enemy)
             {
-                KeepShownByGame(state, 3f);
+                KeepShownByGame(state, DamageShowSeconds);
             }
         }
 
