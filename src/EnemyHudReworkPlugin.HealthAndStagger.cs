@@ -239,8 +239,7 @@ namespace EnemyHudRework
             state.HealthValueText.alignment = tracked ? TextAlignmentOptions.Right : TextAlignmentOptions.Center;
             // xPoint and textY are in HealthRect's local space, so they are converted to world
             // space before being assigned to the value's world position.
-            Vector3 worldPoint = state.HealthRect.TransformPoint(new Vector3(xPoint, textY, 0f));
-            state.HealthValueRect.position = worldPoint;
+            state.HealthValueRect.position = state.HealthRect.TransformPoint(new Vector3(xPoint, textY, 0f));
         }
 
         /// <summary>Visible width in the layout's coordinates, including UI parent
@@ -288,7 +287,7 @@ namespace EnemyHudRework
         {
             if (state == null || state.HealthRect == null) return;
 
-            float scale = IsDoubleHealthBar(state) ? 2f : 1f;
+            float scale = IsDoubleHealthBar(state) ? HealthHeightMultiplier : 1f;
             float extraBaseHeight = IsDoubleHealthBar(state) ? GetHealthFillBaseHeight(state) : 0f;
             // The pass is skipped only while the layout version matches and the rect height is
             // still what was last applied. A height changed from outside forces a re-apply.
@@ -314,8 +313,7 @@ namespace EnemyHudRework
         private float GetExtraHealthHeight(EnemyUiState state)
         {
             if (state == null || state.HealthRect == null || !IsDoubleHealthBar(state)) return 0f;
-            float unscaledExtraHeight = GetHealthFillBaseHeight(state);
-            return Mathf.Abs(unscaledExtraHeight * state.HealthOriginalScale.y);
+            return Mathf.Abs(GetHealthFillBaseHeight(state) * state.HealthOriginalScale.y);
         }
 
         private void CreateStaggerBar(EnemyUiState state)
@@ -428,7 +426,7 @@ namespace EnemyHudRework
             bool recovering = state.Kind == HudKind.Enemy && _staggerRecoveryEnabled != null && _staggerRecoveryEnabled.Value && staggering;
             // After stagger reaches zero, the bar lingers for 1 second of accumulated dt before
             // hiding.
-            bool valueVisible = value > 0f || state.HideTimer < 1f;
+            bool valueVisible = value > 0f || state.HideTimer < PlayerLikeHideDelay;
             bool visible = valueVisible || recovering || state.PredictShowStagger;
             SetStaggerLayoutActive(state, visible);
             // During stagger recovery the bar is held full.
@@ -606,8 +604,7 @@ namespace EnemyHudRework
 
             float value = Mathf.Clamp01(character.GetStaggerPercentage());
             int id = character.GetInstanceID();
-            StaggerSyncState sync;
-            bool known = _syncStates.TryGetValue(id, out sync);
+            bool known = _syncStates.TryGetValue(id, out StaggerSyncState sync);
             // Stagger at zero that was never sent, or was last sent as zero, drops the entry, so
             // idle characters hold no state.
             if (value <= 0.0001f && (!known || sync.LastSent <= 0.0001f))

@@ -111,10 +111,9 @@ namespace EnemyHudRework
             float predictedMax = 0f;
             float predictedStagger = 0f;
             // The bubble swallows the attack: neither the health nor the stagger ghost means anything until it breaks.
-            bool shielded = bubbled;
             // Short-circuit order matters: PredictHit runs only after the earlier checks and
             // EnsureBaseHit pass. Otherwise predictedMax and predictedStagger stay 0.
-            bool predicting = _hitPredictions.Value && isEnemy && !shielded && characterMax > 0f && characterHealth > 0f &&
+            bool predicting = _hitPredictions.Value && isEnemy && !bubbled && characterMax > 0f && characterHealth > 0f &&
                               EnsureBaseHit(local) && PredictHit(character, staggering, out predictedMax, out predictedStagger);
 
             // Max guards against a zero maximum, and Clamp01 keeps overkill at 0. With 150 of 200
@@ -340,26 +339,26 @@ namespace EnemyHudRework
             int name = effect.NameHash();
             if (name == SEMan.s_statusEffectRested)
             {
-                return 0;
+                return PlayerRested;
             }
             string raw_name = effect.name ?? string.Empty;
             if (raw_name.StartsWith("GP_", StringComparison.OrdinalIgnoreCase))
             {
-                return 1;
+                return PlayerPower;
             }
             if (raw_name.StartsWith("Potion_", StringComparison.OrdinalIgnoreCase))
             {
                 // Potions with m_cooldownIcon go to group 3 and the rest to group 2. Each group
                 // rotates separately.
-                return effect.m_cooldownIcon ? 3 : 2;
+                return effect.m_cooldownIcon ? PlayerPotionCooldown : PlayerPotionBuff;
             }
             if (name == SEMan.s_statusEffectWet || name == SEMan.s_statusEffectCold || name == SEMan.s_statusEffectFreezing)
             {
-                return 4;
+                return PlayerWeather;
             }
             if (name == SEMan.s_statusEffectEncumbered || name == SEMan.s_statusEffectTared || effect is SE_Harpooned)
             {
-                return 5;
+                return PlayerEncumbered;
             }
             return -1;
         }
@@ -383,7 +382,7 @@ namespace EnemyHudRework
             {
                 return;
             }
-            if (group == 4 && name == SEMan.s_statusEffectWet)
+            if (group == PlayerWeather && name == SEMan.s_statusEffectWet)
             {
                 // Wet goes to the front of the climate group, so it keeps a slot ahead of cold and
                 // freezing when few slots remain.
@@ -438,37 +437,37 @@ namespace EnemyHudRework
             int[] visible = state.Visible;
             Array.Clear(visible, 0, visible.Length);
             int used = 0;
-            List<int> rested = state.Groups[0];
+            List<int> rested = state.Groups[PlayerRested];
             if (rested.Count != 0)
             {
                 visible[used++] = rested[0];
             }
-            List<int> power = state.Groups[1];
+            List<int> power = state.Groups[PlayerPower];
             // Cycling is needed only when a group has more than one entry to rotate through.
-            state.CyclePower = power.Count > 1 && used < 4;
-            if (power.Count != 0 && used < 4)
+            state.CyclePower = power.Count > 1 && used < MaxOtherEffects;
+            if (power.Count != 0 && used < MaxOtherEffects)
             {
                 // The modulo keeps a stored index in range after the group shrinks. With 3 powers
                 // and PowerIndex 4, the second power is shown.
                 visible[used++] = power[state.PowerIndex % power.Count];
             }
-            List<int> potions = state.Groups[2];
-            state.CyclePotionBuff = potions.Count > 1 && used < 4;
-            if (potions.Count != 0 && used < 4)
+            List<int> potions = state.Groups[PlayerPotionBuff];
+            state.CyclePotionBuff = potions.Count > 1 && used < MaxOtherEffects;
+            if (potions.Count != 0 && used < MaxOtherEffects)
             {
                 visible[used++] = potions[state.PotionBuffIndex % potions.Count];
             }
-            List<int> cooldowns = state.Groups[3];
-            state.CycleCooldown = cooldowns.Count > 1 && used < 4;
-            if (cooldowns.Count != 0 && used < 4)
+            List<int> cooldowns = state.Groups[PlayerPotionCooldown];
+            state.CycleCooldown = cooldowns.Count > 1 && used < MaxOtherEffects;
+            if (cooldowns.Count != 0 && used < MaxOtherEffects)
             {
                 visible[used++] = cooldowns[state.CooldownIndex % cooldowns.Count];
             }
-            List<int> climate = state.Groups[4];
-            List<int> exhaustion = state.Groups[5];
+            List<int> climate = state.Groups[PlayerWeather];
+            List<int> exhaustion = state.Groups[PlayerEncumbered];
             foreach (int option in climate)
             {
-                if (used == 4)
+                if (used == MaxOtherEffects)
                 {
                     break;
                 }
@@ -476,13 +475,13 @@ namespace EnemyHudRework
             }
             foreach (int option in exhaustion)
             {
-                if (used == 4)
+                if (used == MaxOtherEffects)
                 {
                     break;
                 }
                 visible[used++] = option;
             }
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < MaxOtherEffects; i++)
             {
                 SetSharedInt(state.Zdo, OtherKeys[i], visible[i]);
             }
@@ -537,15 +536,15 @@ namespace EnemyHudRework
                 {
                     // A cycle flag is set only when its group has more than one entry, so these
                     // modulos never divide by zero.
-                    state.PowerIndex = (state.PowerIndex + 1) % state.Groups[1].Count;
+                    state.PowerIndex = (state.PowerIndex + 1) % state.Groups[PlayerPower].Count;
                 }
                 if (state.CyclePotionBuff)
                 {
-                    state.PotionBuffIndex = (state.PotionBuffIndex + 1) % state.Groups[2].Count;
+                    state.PotionBuffIndex = (state.PotionBuffIndex + 1) % state.Groups[PlayerPotionBuff].Count;
                 }
                 if (state.CycleCooldown)
                 {
-                    state.CooldownIndex = (state.CooldownIndex + 1) % state.Groups[3].Count;
+                    state.CooldownIndex = (state.CooldownIndex + 1) % state.Groups[PlayerPotionCooldown].Count;
                 }
                 if (state.NeedsCycles)
                 {
@@ -826,7 +825,7 @@ namespace EnemyHudRework
                     _staggerBarEnabled.Value = true;
                     _transparentBackground.Value = true;
                     _staggerVerticalOffset.Value = 8f;
-                    _starRowHeight.Value = -2f;
+                    _starRowHeight.Value = StarRowHeightDefault;
                     ApplyVisibilityPreset(true);
                     // ApplyFeaturePreset runs after ApplyVisibilityPreset here but before it in
                     // the Vanilla branch. A setting both of them write therefore ends with a
