@@ -26,8 +26,8 @@ public sealed partial class EnemyHudReworkPlugin : BaseUnityPlugin
     private Color _immuneTint = ResistTint;
     private Dictionary<EnemyUiState, NativePalette> _nativePalettes = [];
 
-    private int[] _otherWork = new int[4];
-    private int[] _otherPrio = new int[4];
+    private int[] _otherWork = new int[MaxOtherEffects];
+    private int[] _otherPrio = new int[MaxOtherEffects];
 
     private int _predictionVersion = 1;
 
@@ -60,7 +60,7 @@ public sealed partial class EnemyHudReworkPlugin : BaseUnityPlugin
             return GameIcon[kind];
 
         Sprite icon = null;
-        var skill = (Skills.SkillType)0;
+        var skill = Skills.SkillType.None;
         string status = null;
         switch ((DamageKind)kind)
         {
@@ -94,9 +94,9 @@ public sealed partial class EnemyHudReworkPlugin : BaseUnityPlugin
         }
 
         // Weapon kinds take their icon from the local player's skill list, so they stay null until
-        // a local player exists. Kinds with no skill mapping keep skill at 0 and fall through to
+        // a local player exists. Kinds with no skill mapping keep skill at None and fall through to
         // the status-effect branch.
-        if (skill != 0)
+        if (skill != Skills.SkillType.None)
         {
             var skills = Player.m_localPlayer ? Player.m_localPlayer.GetSkills() : null;
             if (skills != null && skills.m_skills != null)
@@ -111,8 +111,8 @@ public sealed partial class EnemyHudReworkPlugin : BaseUnityPlugin
         {
             var effect = status != null ? ObjectDB.instance.GetStatusEffect(status.GetStableHashCode()) : null;
             icon = effect ? effect.m_icon : null;
-            // For kind 7, the first Ectoplasm item icon replaces any status-effect icon.
-            if (kind == 7)
+            // For spirit, the first Ectoplasm item icon replaces any status-effect icon.
+            if (kind == (int)DamageKind.Spirit)
             {
                 var prefab = ObjectDB.instance.GetItemPrefab("Ectoplasm");
                 var ectoplasm = prefab ? prefab.GetComponent<ItemDrop>() : null;
@@ -203,7 +203,7 @@ public sealed partial class EnemyHudReworkPlugin : BaseUnityPlugin
                 return -3;
             case HitData.DamageModifier.Immune:
             case HitData.DamageModifier.Ignore:
-                return -4;
+                return Immune;
             default:
                 return 0;
         }
@@ -505,7 +505,7 @@ public sealed partial class EnemyHudReworkPlugin : BaseUnityPlugin
             if (rect.sizeDelta != size2) rect.sizeDelta = size2;
             if (rect.anchoredPosition != position) rect.anchoredPosition = position;
             var gameTint = ui.Kind[kind] > 0 ? Color.white :
-                ui.Kind[kind] == -4 ? _immuneTint : _resistTint;
+                ui.Kind[kind] == Immune ? _immuneTint : _resistTint;
             if (Highlighted(kind))
                 gameTint = Brighter(gameTint);
             if (outlineImage.color != gameTint) outlineImage.color = gameTint;
@@ -552,7 +552,7 @@ public sealed partial class EnemyHudReworkPlugin : BaseUnityPlugin
     {
         // Positive ranks use the per-kind colour, -4 uses the immune tint, and every other rank
         // uses the resist tint.
-        return rank > 0 ? _tintOf[kind] : rank == -4 ? _immuneTint : _resistTint;
+        return rank > 0 ? _tintOf[kind] : rank == Immune ? _immuneTint : _resistTint;
     }
 
     private void DestroyWeaknessIcons(EnemyUiState state)

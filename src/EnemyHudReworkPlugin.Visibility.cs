@@ -61,7 +61,7 @@ namespace EnemyHudRework
                     RememberTrailBeforeHit(sample, character, sample.LastHp, currentHp, now);
                     // -999 disarms the pending window so this hit is not confirmed twice.
                     sample.PendingLocalHitUntil = -999f;
-                    sample.ShowUntil = now + 3f;
+                    sample.ShowUntil = now + DamageShowSeconds;
                     sample.LastHp = currentHp;
                     NoteReveal(character);
                     sample.SeenAt = now;
@@ -147,7 +147,7 @@ namespace EnemyHudRework
             sample.LastHp = Mathf.Max(0f, currentHp);
             sample.SeenAt = Time.unscaledTime;
             sample.PendingLocalHitUntil = -999f;
-            sample.ShowUntil = Time.unscaledTime + 3f;
+            sample.ShowUntil = Time.unscaledTime + DamageShowSeconds;
             NoteReveal(c);
             if (!_reportedHitReveal) { Logger.LogInfo("Visibility: local-player damage confirmed; 3s reveal active."); _reportedHitReveal = true; }
         }
@@ -222,11 +222,10 @@ namespace EnemyHudRework
             // A zero-length outline, as a new HealthOutline has, gives progress 1 and therefore no
             // flash.
             float progress = duration > 0.001f ? (now - outline.StartsAt) / duration : 1f;
-            float critFlash = enabled && progress >= 0f && progress < 1f ? VanillaFlash(progress) : 0f;
-            state.CritFlashAlpha = critFlash;
+            state.CritFlashAlpha = enabled && progress >= 0f && progress < 1f ? VanillaFlash(progress) : 0f;
         }
 
-        private void DestroyCriticalOutline(EnemyUiState state) { HealthOutline outline; if (!_healthOutlines.TryGetValue(state, out outline)) { return; } _healthOutlines.Remove(state); }
+        private void DestroyCriticalOutline(EnemyUiState state) { _healthOutlines.Remove(state); }
 
         private void UpdateViewportVisibility(EnemyUiState state)
         {
@@ -234,8 +233,7 @@ namespace EnemyHudRework
             bool forced = ForceShowOnDamage(state.Character);
             if (!forced && !_keepNameplatesOnScreen.Value) { return; }
             bool hovered = HasNativeHoverVisibility(state);
-            bool active = state.Gui.activeSelf;
-            if (!forced && !hovered && !active) { return; }
+            if (!forced && !hovered && !state.Gui.activeSelf) { return; }
             Camera cam = Utils.GetMainCamera();
             if (cam == null) { return; }
             Vector3 screen = Utils.WorldToScreenPointScaled(cam, state.Character.GetTopPoint());
@@ -509,15 +507,15 @@ namespace EnemyHudRework
                         if (gameIcons)
                         {
                             Color dimmed = weak ? Color.white : tint;
-                            slot.color = weak ? dimmed : Color.Lerp(dimmed, new Color(0f, 0f, 0f, dimmed.a), a * BossCapHeight);
+                            slot.color = weak ? dimmed : Color.Lerp(dimmed, new Color(0f, 0f, 0f, dimmed.a), a * 0.7f);
                         }
                         else
                         {
                             Color black = new Color(0f, 0f, 0f, tint.a);
                             slot.color = weak ? Color.Lerp(black, new Color(1f, 1f, 1f, tint.a), a) : black;
-                            if (fill != null) { fill.color = Color.Lerp(tint, weak ? new Color(1f, 1f, 1f, tint.a) : new Color(0f, 0f, 0f, tint.a), a * (weak ? 0.85f : BossCapHeight)); }
+                            if (fill != null) { fill.color = Color.Lerp(tint, weak ? new Color(1f, 1f, 1f, tint.a) : new Color(0f, 0f, 0f, tint.a), a * (weak ? 0.85f : 0.7f)); }
                         }
-                        slot.rectTransform.localScale = Vector3.one * (1f + (weak ? HudBubbleFadeTime : -0.15f) * a);
+                        slot.rectTransform.localScale = Vector3.one * (1f + (weak ? 0.25f : -0.15f) * a);
                     }
                 }
                 if (!any)
@@ -542,7 +540,7 @@ namespace EnemyHudRework
             if (rank > 0) { return ShowsWeak(show); }
             // -4 is tested before the general negative case, so immunities follow the immunity
             // setting rather than the resistance filter.
-            if (rank == -4) { return ImmunityShown(kind); }
+            if (rank == Immune) { return ImmunityShown(kind); }
             if (rank < 0) { return ShowsResist(show); }
             return false;
         }
