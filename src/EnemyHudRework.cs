@@ -164,10 +164,10 @@ namespace EnemyHudRework
         private sealed class WeaknessUi
         {
             public RectTransform Root;
-            public Image[] Slots = new Image[10];
-            public Image[] Fills = new Image[10];
-            public int[] Kind = new int[10];
-            public bool[] Show = new bool[10];
+            public Image[] Slots = new Image[DamageKinds];
+            public Image[] Fills = new Image[DamageKinds];
+            public int[] Kind = new int[DamageKinds];
+            public bool[] Show = new bool[DamageKinds];
             /// <summary>
             /// A FlashStart of -1 means that slot is not flashing.
             /// </summary>

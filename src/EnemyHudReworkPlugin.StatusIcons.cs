@@ -579,13 +579,7 @@ namespace EnemyHudRework
 
         internal void OnStatusChanged(StatusEffect se, bool on)
         {
-            try
-            {
-                OnStatusChangedTimed(se, on);
-            }
-            finally
-            {
-            }
+            OnStatusChangedTimed(se, on);
         }
 
         private void OnStatusChangedTimed(StatusEffect se, bool on)
@@ -789,8 +783,7 @@ namespace EnemyHudRework
             RectTransform bar = state.HealthRect;
             // World position of the bar's left edge at its vertical middle; icons are laid out
             // leftward from here.
-            Vector3 center = bar.TransformPoint(new Vector3(bar.rect.xMin, bar.rect.center.y, 0f));
-            ui.Root.position = center;
+            ui.Root.position = bar.TransformPoint(new Vector3(bar.rect.xMin, bar.rect.center.y, 0f));
 
             // The icons take the star's height.
             RectTransform star = StarRect(state);
@@ -938,7 +931,7 @@ namespace EnemyHudRework
 
                 // Replace touches every occurrence and reserves 1.3em before the label for the
                 // icon.
-                value = value.Replace(needle, "\n<space=1.3em>" + localized + ":");
+                value = value.Replace(needle, "\n" + TooltipRoom + localized + ":");
                 kinds.Add(TooltipKinds[i]);
                 // kinds and texts are parallel lists; entry i of one matches entry i of the other.
                 texts.Add(localized + ":");
@@ -1048,8 +1041,8 @@ namespace EnemyHudRework
             _keepNameplatesOnScreen.Value = enabled;
             _showOnDamage.Value = enabled;
             _criticalHitFlash.Value = enabled;
-            _enemyIconShow.Value = enabled ? EnemyHudReworkPlugin.IconShow.Both : EnemyHudReworkPlugin.IconShow.Off;
-            _bossIconShow.Value = enabled ? EnemyHudReworkPlugin.IconShow.Both : EnemyHudReworkPlugin.IconShow.Off;
+            _enemyIconShow.Value = enabled ? IconShow.Both : IconShow.Off;
+            _bossIconShow.Value = enabled ? IconShow.Both : IconShow.Off;
             // Font scales return to 1 whether the preset is being enabled or disabled.
             _hpFontScale.Value = 1f;
             _dpsFontScale.Value = 1f;

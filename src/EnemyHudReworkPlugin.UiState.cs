@@ -489,8 +489,8 @@ namespace EnemyHudRework {
 
         internal sealed class EffectUi {
             public RectTransform Root;
-            public readonly Image[] Icons = new Image[4];
-            public readonly int[] Hashes = new int[4];
+            public readonly Image[] Icons = new Image[MaxOtherEffects];
+            public readonly int[] Hashes = new int[MaxOtherEffects];
             /// <summary>
             /// Starts at uint.MaxValue so the first revision read counts as a change. A Layout of
             /// -1 means not yet laid out.
@@ -502,7 +502,7 @@ namespace EnemyHudRework {
         sealed class PlayerEffectCycle {
             public ZDO Zdo;
             public readonly List<int>[] Groups = new List<int>[6];
-            public readonly int[] Visible = new int[4];
+            public readonly int[] Visible = new int[MaxOtherEffects];
             public readonly HashSet<int> Seen = new HashSet<int>();
             public int PowerIndex, PotionBuffIndex, CooldownIndex;
             public bool CyclePower, CyclePotionBuff, CycleCooldown;
@@ -536,7 +536,7 @@ namespace EnemyHudRework {
             public bool Equals(LocalKey o) {
                 return Id == o.Id && Key == o.Key;
             }
-            public override bool Equals(object o) { if (o is LocalKey) { LocalKey a = (LocalKey)o; return Equals(a); } return false; }
+            public override bool Equals(object o) { if (o is LocalKey a) { return Equals(a); } return false; }
             public override int GetHashCode() { return Id.GetHashCode() * 397 ^ Key; }
         }
 
@@ -594,7 +594,7 @@ namespace EnemyHudRework {
         };
         static readonly int[] ResistOrder = {
             -1, -2,
-            -3, -4
+            -3, Immune
         };
         /// <summary>
         /// WeakOrder followed by ResistOrder. Change it together with them.
@@ -602,7 +602,7 @@ namespace EnemyHudRework {
         static readonly int[] EnemyOrder = {
             3, 2, 1,
             -1, -2, -3,
-            -4
+            Immune
         };
         /// <summary>
         /// Same order as DamageNames.
@@ -631,9 +631,9 @@ namespace EnemyHudRework {
         /// </summary>
         static readonly Color ResistTint =
             new Color32(124, 124, 124, 153);
-        static readonly Sprite[] DamageBack = new Sprite[10];
-        static readonly Sprite[] DamageFill = new Sprite[10];
-        static readonly Sprite[] GameIcon = new Sprite[10];
+        static readonly Sprite[] DamageBack = new Sprite[DamageKinds];
+        static readonly Sprite[] DamageFill = new Sprite[DamageKinds];
+        static readonly Sprite[] GameIcon = new Sprite[DamageKinds];
         /// <summary>
         /// Looked up by reflection and left null, rather than throwing, when the module type or
         /// overload is absent. Callers must check for null before invoking it.
