@@ -45,14 +45,14 @@ namespace EnemyHudRework
                 __state = false;
                 if (Instance == null || !Instance._showOnParry.Value || __instance != Player.m_localPlayer)
                     return;
-                var b = CurrentBlocker(__instance);
-                float t = BlockTimer(__instance);
+                var blocker = CurrentBlocker(__instance);
+                float blockTimer = BlockTimer(__instance);
                 // A parry needs a blocker with a timed block bonus above 1, a timer that is not
-                // -1, and a timer below HudBubbleFadeTime.
-                __state = b != null
-                    && b.m_shared.m_timedBlockBonus > 1f
-                    && t != -1f
-                    && t < HudBubbleFadeTime;
+                // -1, and a timer below 0.25 s.
+                __state = blocker != null
+                    && blocker.m_shared.m_timedBlockBonus > 1f
+                    && blockTimer != -1f
+                    && blockTimer < 0.25f;
             }
 
             /// <summary>
@@ -143,9 +143,9 @@ namespace EnemyHudRework
                 // The damage-type mask is sent only while the target is alive and not a player.
                 if (__state.Active && Instance != null && __state.Types != 0 && !__instance.IsPlayer() && __instance.GetHealth() > 0f)
                     Instance.SendTypeHit(__instance, __state.Types);
-                // Ignores hits that lowered health by less than SyncMinimumDelta, so tiny float
+                // Ignores hits that lowered health by less than 0.01, so tiny float
                 // drift is not counted as damage.
-                if (!__state.Active || Instance == null || !IsOrdinaryEnemy(__instance) || __instance.GetHealth() >= pre.x - SyncMinimumDelta)
+                if (!__state.Active || Instance == null || !IsOrdinaryEnemy(__instance) || __instance.GetHealth() >= pre.x - 0.01f)
                     return;
                 if (__state.LocalAttacker)
                     Instance.RecordDamage(__instance, pre.x, __instance.GetHealth());
@@ -166,7 +166,7 @@ namespace EnemyHudRework
             public RectTransform Root;
             public Image[] Slots = new Image[DamageKinds];
             public Image[] Fills = new Image[DamageKinds];
-            public int[] Kind = new int[DamageKinds];
+            public int[] RankOf = new int[DamageKinds];
             public bool[] Show = new bool[DamageKinds];
             /// <summary>
             /// A FlashStart of -1 means that slot is not flashing.
@@ -183,7 +183,7 @@ namespace EnemyHudRework
             public bool Dirty = true;
             public int LastKey = -1;
         }
-        private struct LookedAway { public Character C; public float At; public bool IconsShown; }
+        private struct LookedAway { public Character Character; public float At; public bool IconsShown; }
     }
 
     internal static class BubblePatches
@@ -249,7 +249,7 @@ namespace EnemyHudRework
         /// Any status effect change on the local player can alter damage, so predictions are
         /// invalidated; effects on other characters are ignored.
         /// </summary>
-        private static void Se(SEMan se)
+        private static void OnEffectsChanged(SEMan se)
         {
             if (P != null && se != null && SeCharacter(se) == Player.m_localPlayer)
                 P.InvalidatePredictions();
@@ -259,15 +259,15 @@ namespace EnemyHudRework
         /// because the game defines several methods with these names.
         /// </summary>
         [HarmonyPatch(typeof(SEMan), "AddStatusEffect", new Type[] { typeof(int), typeof(bool), typeof(int), typeof(float), typeof(short) })]
-        private static class AddSeHash { private static void Postfix(SEMan __instance) { Se(__instance); } }
+        private static class AddSeHash { private static void Postfix(SEMan __instance) { OnEffectsChanged(__instance); } }
         [HarmonyPatch(typeof(SEMan), "AddStatusEffect", new Type[] { typeof(StatusEffect), typeof(bool), typeof(int), typeof(float), typeof(short) })]
-        private static class AddSe { private static void Postfix(SEMan __instance) { Se(__instance); } }
+        private static class AddSe { private static void Postfix(SEMan __instance) { OnEffectsChanged(__instance); } }
         [HarmonyPatch(typeof(SEMan), "RemoveStatusEffect", new Type[] { typeof(int), typeof(bool) })]
-        private static class RemoveSeHash { private static void Postfix(SEMan __instance) { Se(__instance); } }
+        private static class RemoveSeHash { private static void Postfix(SEMan __instance) { OnEffectsChanged(__instance); } }
         [HarmonyPatch(typeof(SEMan), "RemoveStatusEffect", new Type[] { typeof(StatusEffect), typeof(bool) })]
-        private static class RemoveSe { private static void Postfix(SEMan __instance) { Se(__instance); } }
+        private static class RemoveSe { private static void Postfix(SEMan __instance) { OnEffectsChanged(__instance); } }
         [HarmonyPatch(typeof(SEMan), "RemoveAllStatusEffects")]
-        private static class RemoveAllSe { private static void Postfix(SEMan __instance) { Se(__instance); } }
+        private static class RemoveAllSe { private static void Postfix(SEMan __instance) { OnEffectsChanged(__instance); } }
         [HarmonyPatch(typeof(Player), "Start")]
         private static class PlayerStart { private static void Postfix() { if (P != null) P.InvalidatePredictions(); } }
         [HarmonyPatch(typeof(Player), "OnDestroy")]

@@ -628,7 +628,7 @@ namespace EnemyHudRework
             DropSection("08 - Icon Colors");
 
             MoveSection("13 - Hit Predictions", SecPredict);
-            MoveSection("14 - Bubble Bar", O12);
+            MoveSection("14 - Bubble Bar", EnemyBarsLayoutBubbleBar);
             foreach (var m in Moves)
             {
                 // Each entry is destination section and key, then pairs of old section and key.
@@ -637,14 +637,14 @@ namespace EnemyHudRework
                 for (int i = m.Length - 2; i >= 2; i -= 2)
                     MoveKey(m[i], m[i + 1], m[0], m[1]);
             }
-            MoveSection(K9, SecPredict);
-            MoveSection(L10, SecPredict);
-            MoveSection(O11, SecPredict);
-            MoveSection(K10, SecIconColors);
-            MoveSection(L6, SecIconColors);
-            MoveSection(O8, SecIconColors);
-            MoveSection(K13, SecDebug);
-            MoveSection(O10, SecDebug);
+            MoveSection(CreatureBarsLayoutHitPredictions, SecPredict);
+            MoveSection(FocusLayoutHitPredictions, SecPredict);
+            MoveSection(EnemyBarsLayoutHitPredictions, SecPredict);
+            MoveSection(CreatureBarsLayoutIconColors, SecIconColors);
+            MoveSection(FocusLayoutIconColors, SecIconColors);
+            MoveSection(EnemyBarsLayoutDamageIcons, SecIconColors);
+            MoveSection(CreatureBarsLayoutDebug, SecDebug);
+            MoveSection(EnemyBarsLayoutDebug, SecDebug);
         }
     }
 }

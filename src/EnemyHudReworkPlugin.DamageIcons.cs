@@ -182,7 +182,7 @@ public sealed partial class EnemyHudReworkPlugin : BaseUnityPlugin
     }
 
     /// <summary>
-    /// Rank scale shared with ui.Kind: 1 to 3 is weak (3 strongest), -1 to -3 is resistant, -4 is
+    /// Rank scale shared with ui.RankOf: 1 to 3 is weak (3 strongest), -1 to -3 is resistant, -4 is
     /// immune or ignored, and 0 is normal.
     /// </summary>
     private static int Classify(HitData.DamageModifier modifier)
@@ -347,7 +347,7 @@ public sealed partial class EnemyHudReworkPlugin : BaseUnityPlugin
         if ((show == IconShow.Off && _immunityShow.Value == ImmunityShow.Off) ||
             (player ? !_playerIcons.Value : !isEnemy) || state.Character == null ||
             (!player && state.Character.IsTamed()) || starRect == null ||
-            (_dynamicMode.Value && !LookedAtRecently(state.Character, _dynamicDelay.Value)))
+            (_dynamicIcons.Value && !LookedAtRecently(state.Character, _dynamicDelay.Value)))
         {
             HideWeaknessIcons(ui);
             return;
@@ -358,19 +358,19 @@ public sealed partial class EnemyHudReworkPlugin : BaseUnityPlugin
             ui.Root.gameObject.SetActive(true);
         // Converts the star's world height into the root's local units. Example: star height 20,
         // star lossy scale 0.5, root lossy scale 0.5 and icon scale 1.2 give an icon size of 24.
-        var localScale = Mathf.Max(0.0001f, ui.Root.lossyScale.y);
-        var icon = starRect.rect.height * starRect.lossyScale.y / localScale * _iconScale.Value;
-        var outlineScale = BossIconToCap;
+        var rootScale = Mathf.Max(0.0001f, ui.Root.lossyScale.y);
+        var icon = starRect.rect.height * starRect.lossyScale.y / rootScale * _iconScale.Value;
+        var fillRatio = BossIconToCap;
         // The fill-to-outline ratio copies the star's own outline child when one exists. Otherwise
         // it keeps the boss ratio.
         if (starRect.childCount > 0)
         {
             var outlineRect = starRect.GetChild(0) as RectTransform;
-            if (outlineRect != null && starRect.rect.height > SyncMinimumDelta)
-                outlineScale = outlineRect.rect.height / starRect.rect.height;
+            if (outlineRect != null && starRect.rect.height > 0.01f)
+                fillRatio = outlineRect.rect.height / starRect.rect.height;
         }
         // Pitch is the icon size plus one fifteenth: 24 gives 25.6.
-        var fillSize = icon * 16f / 15f;
+        var iconPitch = icon * 16f / 15f;
         var healthRect = state.HealthRect;
         var healthEdge = healthRect.TransformPoint(
             new Vector3(healthRect.rect.xMax, healthRect.rect.center.y, 0f));
@@ -388,18 +388,18 @@ public sealed partial class EnemyHudReworkPlugin : BaseUnityPlugin
             for (var kind = 0; kind < DamageKinds; kind++)
             {
                 // KindAllowed applies only to creatures. Player bars show every ranked kind.
-                if (ui.Kind[kind] != wantedRank || (!player && !KindAllowed(kind)) ||
+                if (ui.RankOf[kind] != wantedRank || (!player && !KindAllowed(kind)) ||
                     !RankShown(wantedRank, kind, show))
                     continue;
                 var perRow = Mathf.Max(1, _iconsPerRow.Value);
                 // Icons run leftwards from the bar edge and wrap downwards. Example: with 3 per
                 // row, the fourth shown icon is column 0 of row 1, at y = -pitch.
-                var x = startX - groupCount % perRow * fillSize;
-                var y = -(groupCount / perRow) * fillSize;
+                var x = startX - groupCount % perRow * iconPitch;
+                var y = -(groupCount / perRow) * iconPitch;
                 var size = Highlighted(kind) ? icon * HighlightSize : icon;
                 var tint = IconTint(kind, wantedRank);
                 var placed = Highlighted(kind) ? Brighter(tint) : tint;
-                shown[kind] = Place(ui, kind, x, y, size, outlineScale, placed, Color.black, false);
+                shown[kind] = Place(ui, kind, x, y, size, fillRatio, placed, Color.black, false);
                 if (shown[kind]) groupCount++;
             }
 
@@ -419,7 +419,7 @@ public sealed partial class EnemyHudReworkPlugin : BaseUnityPlugin
         var textBounds = text.textBounds;
         // A zero-width name has not been laid out yet. Dirty forces a retry on the next call,
         // which the unchanged-key check would otherwise skip.
-        if (textBounds.size.x <= SyncMinimumDelta)
+        if (textBounds.size.x <= 0.01f)
         {
             HideWeaknessIcons(ui);
             ui.Dirty = true;
@@ -458,7 +458,7 @@ public sealed partial class EnemyHudReworkPlugin : BaseUnityPlugin
         foreach (var wantedRank in side == 0 ? WeakOrder : ResistOrder)
             for (var kind = 0; kind < DamageKinds; kind++)
             {
-                if (ui.Kind[kind] != wantedRank || !KindAllowed(kind) || !RankShown(wantedRank, kind, bossShow))
+                if (ui.RankOf[kind] != wantedRank || !KindAllowed(kind) || !RankShown(wantedRank, kind, bossShow))
                     continue;
                 var x = wantedRank > 0 ? -(gap + weakPlaced * iconPitch) : gap + resistPlaced * iconPitch;
                 var size = Highlighted(kind) ? icon * HighlightSize : icon;
@@ -499,13 +499,13 @@ public sealed partial class EnemyHudReworkPlugin : BaseUnityPlugin
             if (outlineImage.sprite != game) outlineImage.sprite = game;
             if (!outlineImage.preserveAspect) outlineImage.preserveAspect = true;
             if (fill.enabled) fill.enabled = false;
-            var size2 = new Vector2(size, size);
-            var position = new Vector2(x, y);
+            var gameSize = new Vector2(size, size);
+            var gamePosition = new Vector2(x, y);
             var rect = outlineImage.rectTransform;
-            if (rect.sizeDelta != size2) rect.sizeDelta = size2;
-            if (rect.anchoredPosition != position) rect.anchoredPosition = position;
-            var gameTint = ui.Kind[kind] > 0 ? Color.white :
-                ui.Kind[kind] == Immune ? _immuneTint : _resistTint;
+            if (rect.sizeDelta != gameSize) rect.sizeDelta = gameSize;
+            if (rect.anchoredPosition != gamePosition) rect.anchoredPosition = gamePosition;
+            var gameTint = ui.RankOf[kind] > 0 ? Color.white :
+                ui.RankOf[kind] == Immune ? _immuneTint : _resistTint;
             if (Highlighted(kind))
                 gameTint = Brighter(gameTint);
             if (outlineImage.color != gameTint) outlineImage.color = gameTint;
@@ -525,11 +525,11 @@ public sealed partial class EnemyHudReworkPlugin : BaseUnityPlugin
         if (outlineImage.sprite != back) outlineImage.sprite = back;
         if (fill.sprite != mask) fill.sprite = mask;
         var outlineRect = outlineImage.rectTransform;
-        var size3 = new Vector2(size, size);
-        var position2 = new Vector2(x, y);
-        if (outlineRect.sizeDelta != size3) outlineRect.sizeDelta = size3;
-        if (outlineRect.anchoredPosition != position2) outlineRect.anchoredPosition = position2;
-        var fillSize = size3 * fillRatio;
+        var slotSize = new Vector2(size, size);
+        var slotPosition = new Vector2(x, y);
+        if (outlineRect.sizeDelta != slotSize) outlineRect.sizeDelta = slotSize;
+        if (outlineRect.anchoredPosition != slotPosition) outlineRect.anchoredPosition = slotPosition;
+        var fillSize = slotSize * fillRatio;
         if (fill.rectTransform.sizeDelta != fillSize) fill.rectTransform.sizeDelta = fillSize;
         // Silhouette mode tints the whole outline shape and drops the fill.
         if (silhouette)
@@ -573,7 +573,7 @@ public sealed partial class EnemyHudReworkPlugin : BaseUnityPlugin
     private readonly Dictionary<Character, float> _lastCriticalHits = [];
     private readonly Dictionary<EnemyUiState, HealthOutline> _healthOutlines = [];
     private readonly List<Character> _pendingHits = [];
-    private readonly List<Character> _missingSamples = [];
+    private readonly List<Character> _staleCharacters = [];
 
     private readonly List<EnemyUiState> _flashingIcons = [];
 

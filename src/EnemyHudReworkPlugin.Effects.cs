@@ -25,10 +25,10 @@ namespace EnemyHudRework
 			if (c is Player player) { RebuildPlayerEffects(player, zdo, leaving, starting); return; }
 			// the four effects with the lowest priority values, kept sorted ascending by insertion
 			int n = 0;
-			var se = c.GetSEMan();
-			if (se != null)
+			var seMan = c.GetSEMan();
+			if (seMan != null)
 			{
-				foreach (var status in se.GetStatusEffects())
+				foreach (var status in seMan.GetStatusEffects())
 				{
 					// The leaving effect is still on the list while it is being removed, so it is
 					// skipped by reference here.
@@ -153,7 +153,7 @@ namespace EnemyHudRework
 		{
 			hold = 0f;
 			float speed = a.speed;
-			if (speed >= SyncMinimumDelta) return speed;
+			if (speed >= 0.01f) return speed;
 			// the animator is paused: fall back to the character's pause timer and speed
 			var anim = CharacterAnimEvents(c);
 			if (anim != null)
@@ -163,7 +163,7 @@ namespace EnemyHudRework
 			}
 			// Falls back to 1 so callers can divide by the result. StaggerTimeLeft and the rescale
 			// in UpdateEnhancedEffects both do.
-			return speed >= SyncMinimumDelta ? speed : 1f;
+			return speed >= 0.01f ? speed : 1f;
 		}
 
 		// a hidden animator clone used to forecast how long a stagger still lasts
@@ -212,13 +212,13 @@ namespace EnemyHudRework
 				elapsed = now.normalizedTime * now.length / speed;
 				if (transition)
 				{
-					var next = real.GetAnimatorTransitionInfo(0);
+					var transitionInfo = real.GetAnimatorTransitionInfo(0);
 					// A fixed duration is in seconds. Otherwise it is a fraction of the current
 					// state's length.
-					float span = next.durationUnit == DurationUnit.Fixed ? next.duration : next.duration * now.length;
+					float span = transitionInfo.durationUnit == DurationUnit.Fixed ? transitionInfo.duration : transitionInfo.duration * now.length;
 					// Leaving the stagger through a transition, the time left is the rest of that
 					// transition, plus any pause hold.
-					return hold + Mathf.Max(0f, (1f - next.normalizedTime) * span / speed);
+					return hold + Mathf.Max(0f, (1f - transitionInfo.normalizedTime) * span / speed);
 				}
 				target = now;
 			}
@@ -321,7 +321,7 @@ namespace EnemyHudRework
 					// still staggering past the forecast end: extend it a little
 					else if (now >= state.StaggerEnd)
 					{
-						state.StaggerEnd = now + SyncInterval;
+						state.StaggerEnd = now + 0.1f;
 					}
 				}
 			}
@@ -329,8 +329,8 @@ namespace EnemyHudRework
 			if (!show) return;
 			// The 0.05s floor keeps the divisor away from zero when the forecast end is at or
 			// before the start.
-			float started = Mathf.Max(0.05f, state.StaggerEnd - state.StaggerBegan);
-			float t = Mathf.Clamp01((now - state.StaggerBegan) / started);
+			float duration = Mathf.Max(0.05f, state.StaggerEnd - state.StaggerBegan);
+			float t = Mathf.Clamp01((now - state.StaggerBegan) / duration);
 			var bar = state.StaggerFast.m_bar;
 			var rect = overlay.rectTransform;
 			// Copied every frame so the overlay keeps matching the bar's current position and
@@ -346,9 +346,9 @@ namespace EnemyHudRework
 			// The start is back-dated by the elapsed time, so a stagger already underway when
 			// first seen shows partly drained.
 			if (state.StaggerBegan < 0f) state.StaggerBegan = now - elapsed;
-			// When the animator can't be read, only SyncInterval is assumed. The 100ms checks
+			// When the animator can't be read, only 0.1 s is assumed. The 100ms checks
 			// extend it while the stagger lasts.
-			state.StaggerEnd = now + (left >= 0f ? left : SyncInterval);
+			state.StaggerEnd = now + (left >= 0f ? left : 0.1f);
 			state.StaggerSpeed = speed;
 			state.StaggerChecked = now;
 		}
@@ -397,7 +397,7 @@ namespace EnemyHudRework
 				"On the enemy you are looking at, show the part of its health bar that one hit with your weapon " +
 				"would take off, and how far it would push its stagger bar. Uses the typical hit by default (see " +
 				"Damage roll). Bare hands show nothing.",
-				null, null, O2, "Hit predictions");
+				null, null, EnemyBarsLayoutEnemyBars, "Hit predictions");
 			_predictionHighContrast = Bind(section, "High contrast", false,
 				"Show the health prediction in the yellow of the bar's damage trail and the stagger prediction in the game's UI " +
 				"blue, instead of the quieter defaults (the health bar's own red at half brightness, and the gray trail of " +
@@ -405,7 +405,7 @@ namespace EnemyHudRework
 				null, null);
 			_predictionAttack = Bind(section, "Attack", PredictPrimary,
 				"Which attack the predictions show when you are not attacking. While you do an attack, it always shows that one.",
-				new AcceptableValueList<string>(PredictPrimary, PredictSecondary), null, O2, "Hit prediction attack");
+				new AcceptableValueList<string>(PredictPrimary, PredictSecondary), null, EnemyBarsLayoutEnemyBars, "Hit prediction attack");
 			_predictionRoll = Bind(section, "Damage roll", RollTypical,
 				"Every hit rolls its damage between a low and a high value, all equally likely. Typical hit shows the middle " +
 				"of that range; Weakest possible hit shows the bottom, so it never promises more than you deal.",

@@ -115,11 +115,11 @@ namespace EnemyHudRework
             // The key is compared by reference on the name string, so a freshly assigned name
             // string forces a redraw even when its text is equal. Any change to value, sentinel,
             // layout version or bubble lift also redraws.
-            if (state.HpDrawn && a == state.HpA && b == state.HpB && state.HpLayout == _layoutVersion
+            if (state.HpDrawn && a == state.HpValue && b == state.HpMaxOrMode && state.HpLayout == _layoutVersion
                 && state.HpLift == state.BubbleLift && ReferenceEquals(nameText, state.HpName)) return;
             state.HpDrawn = true;
-            state.HpA = a;
-            state.HpB = b;
+            state.HpValue = a;
+            state.HpMaxOrMode = b;
             state.HpLayout = _layoutVersion;
             state.HpLift = state.BubbleLift;
             state.HpName = nameText;
@@ -574,7 +574,7 @@ namespace EnemyHudRework
                     {
                         AnimationClip clip = clips[i];
                         // The first animator clip whose name contains "flash" sets the duration.
-                        if (clip != null && clip.name.IndexOf("flash", StringComparison.OrdinalIgnoreCase) >= 0 && clip.length > SyncMinimumDelta) return clip.length;
+                        if (clip != null && clip.name.IndexOf("flash", StringComparison.OrdinalIgnoreCase) >= 0 && clip.length > 0.01f) return clip.length;
                     }
                 }
             }
@@ -585,7 +585,7 @@ namespace EnemyHudRework
         private float GetDisplayStaggerPercentage(Character character)
         {
             if (character == null) return 0f;
-            if (!_syncStaggerForMultiplayer.Value) return character.GetStaggerPercentage();
+            if (!_syncInfo.Value) return character.GetStaggerPercentage();
 
             ZNetView view = CharacterView(character);
             // The owner reads its own value. Other clients read what the owner wrote to the ZDO
@@ -600,7 +600,7 @@ namespace EnemyHudRework
         internal void SyncOwnedStagger(Character character)
         {
             // Nothing is written unless there are peers to receive it.
-            if (!_syncStaggerForMultiplayer.Value || character == null || ZNet.instance == null || ZNet.instance.GetPeers().Count == 0) return;
+            if (!_syncInfo.Value || character == null || ZNet.instance == null || ZNet.instance.GetPeers().Count == 0) return;
 
             float value = Mathf.Clamp01(character.GetStaggerPercentage());
             int id = character.GetInstanceID();
@@ -633,7 +633,7 @@ namespace EnemyHudRework
             // Reaching empty or full is always sent, even below the minimum delta, so remote bars
             // land exactly on 0 or 1. A negative LastSent is also sent unconditionally.
             bool crossedEdge = (value <= 0.0001f && sync.LastSent > 0.0001f) || (value >= 0.9999f && sync.LastSent < 0.9999f);
-            if (sync.LastSent < 0f || delta >= Mathf.Max(0.0001f, SyncMinimumDelta) || crossedEdge)
+            if (sync.LastSent < 0f || delta >= SyncMinimumDelta || crossedEdge)
             {
                 zdo.Set(StaggerZdoKey, value);
                 sync.LastSent = value;

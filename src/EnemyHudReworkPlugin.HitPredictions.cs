@@ -637,7 +637,7 @@ namespace EnemyHudRework
             return null;
         }
 
-        private void UpdatePlayerNameplateOpacity(EnemyUiState state, Player localPlayer, Player directlyTargeted, float dt)
+        private void UpdateNameplateOpacity(EnemyUiState state, Player localPlayer, Player directlyTargeted, float dt)
         {
             if (state == null || state.Kind == HudKind.Boss || state.Gui == null)
             {
@@ -646,20 +646,20 @@ namespace EnemyHudRework
             bool player_plate = state.Kind == HudKind.Player;
             bool enabled = state.Character != localPlayer && !state.IsDebug &&
                            (player_plate ? _playerNameplateAimFade.Value : _enemyAimFade.Value);
-            if (!enabled && state.PlayerOpacityGroup == null)
+            if (!enabled && state.OpacityGroup == null)
             {
                 return;
             }
-            if (state.PlayerOpacityGroup == null)
+            if (state.OpacityGroup == null)
             {
                 CanvasGroup existing = state.Gui.GetComponent<CanvasGroup>();
                 // An existing CanvasGroup is reused and its alpha remembered. One added here is
                 // flagged, so restoring destroys only what this code added.
-                state.PlayerOpacityGroup = existing != null ? existing : state.Gui.AddComponent<CanvasGroup>();
-                state.PlayerFadeGroupAdded = existing == null;
-                state.PlayerOriginalAlpha = existing != null ? existing.alpha : 1f;
+                state.OpacityGroup = existing != null ? existing : state.Gui.AddComponent<CanvasGroup>();
+                state.FadeGroupAdded = existing == null;
+                state.OriginalAlpha = existing != null ? existing.alpha : 1f;
             }
-            CanvasGroup target_group = state.PlayerOpacityGroup;
+            CanvasGroup target_group = state.OpacityGroup;
             if (target_group == null)
             {
                 return;
@@ -667,7 +667,7 @@ namespace EnemyHudRework
             // Turning the feature off undoes the dimming and clipping before the group is dropped.
             if (!enabled)
             {
-                RestorePlayerNameplateOpacity(state);
+                RestoreNameplateOpacity(state);
                 return;
             }
             bool show = player_plate
@@ -676,7 +676,7 @@ namespace EnemyHudRework
                   HasNativeHoverVisibility(state) ||
                   (_farHover != null && _farHover.Value && LookedAtRecently(state.Character, _lookAwayDelay.Value));
             // The dimmed alpha is the remembered alpha scaled by FadedAlpha.
-            float wanted = show ? state.PlayerOriginalAlpha : state.PlayerOriginalAlpha * FadedAlpha;
+            float wanted = show ? state.OriginalAlpha : state.OriginalAlpha * FadedAlpha;
             if (target_group.alpha != wanted)
             {
                 target_group.alpha = wanted;
@@ -750,36 +750,36 @@ namespace EnemyHudRework
                     continue;
                 }
                 float fraction = clip.Bubble ? bubble_now : fraction_now;
-                if (fraction == clip.Shown && clip.Layout == _layoutVersionStatic)
+                if (fraction == clip.Shown && clip.Layout == LayoutVersion)
                 {
                     continue;
                 }
                 clip.Shown = fraction;
-                clip.Layout = _layoutVersionStatic;
+                clip.Layout = LayoutVersion;
                 // Right padding clips the slow strip from the current fraction to its right edge.
                 // With a 100-unit-wide strip at 40% health, the last 60 units are hidden. It is
-                // recomputed only when the fraction or _layoutVersionStatic changes, since layout
+                // recomputed only when the fraction or LayoutVersion changes, since layout
                 // can change the width.
                 clip.Mask.padding = new Vector4(0f, 0f, clip.Mask.rectTransform.rect.width * (1f - fraction), 0f);
             }
         }
 
-        private static void RestorePlayerNameplateOpacity(EnemyUiState state)
+        private static void RestoreNameplateOpacity(EnemyUiState state)
         {
-            if (state == null || state.PlayerOpacityGroup == null)
+            if (state == null || state.OpacityGroup == null)
             {
                 return;
             }
-            state.PlayerOpacityGroup.alpha = state.PlayerOriginalAlpha;
+            state.OpacityGroup.alpha = state.OriginalAlpha;
             SetTrailsHidden(state, false);
-            if (state.PlayerFadeGroupAdded)
+            if (state.FadeGroupAdded)
             {
                 // A CanvasGroup that was already on the nameplate is kept and only reset to its
                 // original alpha.
-                UnityEngine.Object.Destroy(state.PlayerOpacityGroup);
+                UnityEngine.Object.Destroy(state.OpacityGroup);
             }
-            state.PlayerOpacityGroup = null;
-            state.PlayerFadeGroupAdded = false;
+            state.OpacityGroup = null;
+            state.FadeGroupAdded = false;
         }
 
         private void OnPresetSettingChanged(object sender, SettingChangedEventArgs args)
@@ -848,29 +848,29 @@ namespace EnemyHudRework
             Config.Save();
         }
 
-        private void ApplyFeaturePreset(bool mine)
+        private void ApplyFeaturePreset(bool authorsChoice)
         {
-            _starCount.Value = mine;
-            _statusEffects.Value = mine;
-            _otherEffects.Value = mine;
-            _playerEffects.Value = mine;
-            _farHover.Value = mine;
-            _tooltipIcons.Value = mine;
-            _hitResponse.Value = mine;
-            _immunityShow.Value = mine ? ImmunityShow.Notable : ImmunityShow.Off;
-            _limitedMode.Value = mine ? WeaponFocus.Highlight : WeaponFocus.Off;
+            _starCount.Value = authorsChoice;
+            _statusEffects.Value = authorsChoice;
+            _otherEffects.Value = authorsChoice;
+            _playerEffects.Value = authorsChoice;
+            _farHover.Value = authorsChoice;
+            _tooltipIcons.Value = authorsChoice;
+            _hitResponse.Value = authorsChoice;
+            _immunityShow.Value = authorsChoice ? ImmunityShow.Notable : ImmunityShow.Off;
+            _limitedMode.Value = authorsChoice ? WeaponFocus.Highlight : WeaponFocus.Off;
             // These get the same value in both presets, so hit predictions end up off and the
             // look-away delay at 0 after either preset.
-            _dynamicMode.Value = false;
-            _playerIcons.Value = mine;
+            _dynamicIcons.Value = false;
+            _playerIcons.Value = authorsChoice;
             _dynamicHp.Value = false;
             _enemyAimFade.Value = false;
             _playerDynamicHp.Value = false;
             _lookAwayDelay.Value = 0f;
-            _bubbleWorld.Value = mine;
-            _bubbleHud.Value = mine;
+            _bubbleWorld.Value = authorsChoice;
+            _bubbleHud.Value = authorsChoice;
             _hitPredictions.Value = false;
-            _staggerRecoveryEnabled.Value = mine;
+            _staggerRecoveryEnabled.Value = authorsChoice;
             _iconStyle.Value = IconStyle.Shapes;
         }
 

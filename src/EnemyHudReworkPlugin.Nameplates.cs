@@ -111,13 +111,13 @@ namespace EnemyHudRework
             if ((packed & RanksPresent) != 0 && (z == null || !z.IsOwner()))
             {
                 for (int i = 0; i < DamageKinds; i++)
-                    ui.Kind[i] = UnpackRank(packed, i);
+                    ui.RankOf[i] = UnpackRank(packed, i);
                 return;
             }
 
             HitData.DamageModifiers mods = character.GetDamageModifiers();
             for (int i = 0; i < DamageKinds; i++)
-                ui.Kind[i] = Classify(Modifier(mods, (DamageKind)i));
+                ui.RankOf[i] = Classify(Modifier(mods, (DamageKind)i));
         }
 
         internal static void DropRanks(ZDO zdo)
@@ -318,27 +318,27 @@ namespace EnemyHudRework
             // Star layout: level 1 shows no stars, level 2 shows level_2 and level 3 shows
             // level_3. Level 4 and up shows level_3 with its second star replaced by a number. For
             // example, level 5 shows one star and "4".
-            bool outline = level >= 4;
+            bool showNumber = level >= 4;
 
             if (state.Level2 != null && state.Level2.gameObject.activeSelf != (level == 2))
                 state.Level2.gameObject.SetActive(level == 2);
 
-            bool second = level == 3 || outline;
-            if (state.Level3 != null && state.Level3.gameObject.activeSelf != second)
-                state.Level3.gameObject.SetActive(second);
+            bool showLevel3 = level == 3 || showNumber;
+            if (state.Level3 != null && state.Level3.gameObject.activeSelf != showLevel3)
+                state.Level3.gameObject.SetActive(showLevel3);
 
             // Without level_3 there is nowhere to place the number, so levels 4 and up show only
             // the first star's object.
             if (state.Level3 == null) return;
-            if (outline && state.LevelNumber == null) CreateLevelNumber(state);
+            if (showNumber && state.LevelNumber == null) CreateLevelNumber(state);
 
-            if (state.LevelSecondStar != null && state.LevelSecondStar.activeSelf == outline)
-                state.LevelSecondStar.SetActive(!outline);
+            if (state.LevelSecondStar != null && state.LevelSecondStar.activeSelf == showNumber)
+                state.LevelSecondStar.SetActive(!showNumber);
             if (state.LevelNumber != null)
             {
-                if (state.LevelNumber.gameObject.activeSelf != outline)
-                    state.LevelNumber.gameObject.SetActive(outline);
-                if (outline) state.LevelNumber.text = (level - 1).ToString();
+                if (state.LevelNumber.gameObject.activeSelf != showNumber)
+                    state.LevelNumber.gameObject.SetActive(showNumber);
+                if (showNumber) state.LevelNumber.text = (level - 1).ToString();
             }
         }
 
@@ -349,14 +349,14 @@ namespace EnemyHudRework
             int level = state.StarLevel;
             // A StarLevel below 1 means ApplyLevelStars has not run for this state yet.
             if (level < 1 || !Instance._starCount.Value) return;
-            bool outline = level >= 4;
+            bool showNumber = level >= 4;
 
             // Uses the same rules as ApplyLevelStars. Any mismatch triggers a full reapply rather
             // than a partial repair.
             bool wrong = state.Level2 != null && state.Level2.gameObject.activeSelf != (level == 2)
-                || state.Level3 != null && state.Level3.gameObject.activeSelf != (level == 3 || outline)
-                || state.LevelSecondStar != null && state.LevelSecondStar.activeSelf == outline
-                || state.LevelNumber != null && state.LevelNumber.gameObject.activeSelf != outline;
+                || state.Level3 != null && state.Level3.gameObject.activeSelf != (level == 3 || showNumber)
+                || state.LevelSecondStar != null && state.LevelSecondStar.activeSelf == showNumber
+                || state.LevelNumber != null && state.LevelNumber.gameObject.activeSelf != showNumber;
 
             if (!wrong && state.OtherStars != null)
             {
@@ -374,8 +374,8 @@ namespace EnemyHudRework
         private static void CreateLevelNumber(EnemyUiState state)
         {
             Transform starOneTransform = state.Level3.Find("star (1)");
-            TMP_Text nameText = state.HealthValueText != null ? state.HealthValueText : state.NameText;
-            if (starOneTransform == null || nameText == null) return;
+            TMP_Text fontSource = state.HealthValueText != null ? state.HealthValueText : state.NameText;
+            if (starOneTransform == null || fontSource == null) return;
 
             state.LevelSecondStar = starOneTransform.gameObject;
             // The number copies the star's anchors, pivot, position and size, so it sits exactly
@@ -393,9 +393,9 @@ namespace EnemyHudRework
             rect.sizeDelta = starRect.sizeDelta;
 
             TMP_Text text = numberObject.GetComponent<TMP_Text>();
-            text.font = nameText.font;
-            text.fontSharedMaterial = nameText.fontSharedMaterial;
-            text.fontStyle = nameText.fontStyle;
+            text.font = fontSource.font;
+            text.fontSharedMaterial = fontSource.fontSharedMaterial;
+            text.fontStyle = fontSource.fontStyle;
             // Font size equals the star's height. For example, a star 16 units high gives 16-point
             // text.
             text.fontSize = starRect.sizeDelta.y;
@@ -419,7 +419,7 @@ namespace EnemyHudRework
         {
             // Reveal caches must not survive either toggle: turning a mode off could
             // otherwise leak the icon area forever (nothing would ever hide it).
-            if (!_dynamicMode.Value && !_dynamicHp.Value && !_enemyAimFade.Value && !_farHover.Value)
+            if (!_dynamicIcons.Value && !_dynamicHp.Value && !_enemyAimFade.Value && !_farHover.Value)
             {
                 // When all four modes are off, the list is emptied so no entry is left to keep
                 // the icon area revealed.
@@ -452,13 +452,13 @@ namespace EnemyHudRework
                     // The changed copy is written back so the update sticks even if LookedAway is
                     // a value type.
                     _lookedAway[index] = entry;
-                    MarkIconsDirty(entry.C);
+                    MarkIconsDirty(entry.Character);
                 }
 
                 // An entry is removed only after its icons are hidden and the health delay has
                 // passed, or once its character is gone. A shorter health delay therefore still
                 // waits for the icon delay.
-                if (entry.C == null || (!entry.IconsShown && now >= entry.At + hpDelay))
+                if (entry.Character == null || (!entry.IconsShown && now >= entry.At + hpDelay))
                     _lookedAway.RemoveAt(index);
             }
         }
@@ -468,7 +468,7 @@ namespace EnemyHudRework
             if (c == null) return;
             for (int i = 0; i < _lookedAway.Count; i++)
             {
-                if ((object)_lookedAway[i].C != c) continue;
+                if ((object)_lookedAway[i].Character != c) continue;
                 LookedAway e = _lookedAway[i];
                 // Max keeps the later deadline, so a reveal that lasts longer is never cut short.
                 // Each character has at most one entry.
@@ -479,13 +479,13 @@ namespace EnemyHudRework
                 return;
             }
 
-            _lookedAway.Add(new LookedAway { C = c, At = until, IconsShown = true });
+            _lookedAway.Add(new LookedAway { Character = c, At = until, IconsShown = true });
             MarkIconsDirty(c);
         }
 
         internal void NoteReveal(Character c)
         {
-            if (!_dynamicMode.Value && !_dynamicHp.Value && !_enemyAimFade.Value) return;
+            if (!_dynamicIcons.Value && !_dynamicHp.Value && !_enemyAimFade.Value) return;
             // A reveal keeps the creature in focus for 3 s from now.
             KeepInFocusUntil(c, Time.time + 3f);
         }
@@ -493,7 +493,7 @@ namespace EnemyHudRework
         // Marks the creature's weakness icons for a redraw on the next frame.
         private void MarkIconsDirty(Character c)
         {
-            if (c != null && _dynamicMode.Value && _states.TryGetValue(c, out EnemyUiState state)
+            if (c != null && _dynamicIcons.Value && _states.TryGetValue(c, out EnemyUiState state)
                 && state != null && state.Weakness != null)
                 state.Weakness.Dirty = true;
         }
@@ -506,14 +506,14 @@ namespace EnemyHudRework
             float now = Time.time;
             for (int i = 0; i < _lookedAway.Count; i++)
             {
-                if ((object)_lookedAway[i].C == c)
+                if ((object)_lookedAway[i].Character == c)
                     return now < _lookedAway[i].At + delay;
             }
 
             return false;
         }
 
-        private static int _layoutVersionStatic => Instance != null ? Instance._layoutVersion : 0;
+        private static int LayoutVersion => Instance != null ? Instance._layoutVersion : 0;
 
         internal void UpdateEnemyHuds(Player localPlayer, float dt)
         {
@@ -589,7 +589,7 @@ namespace EnemyHudRework
                 UpdateStatusIcons(state);
                 ApplyFrameFlash(state);
                 UpdateViewportVisibility(state);
-                UpdatePlayerNameplateOpacity(state, localPlayer, crosshairPlayer, dt);
+                UpdateNameplateOpacity(state, localPlayer, crosshairPlayer, dt);
                 if (state.Kind == HudKind.Player && state.Character != localPlayer)
                     playerOthersSeen = true;
             }

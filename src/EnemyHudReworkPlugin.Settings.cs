@@ -87,13 +87,13 @@ namespace EnemyHudRework
             _order = 1000;
             // Two older layouts stored show-on-damage, and one stored parry separately. All three
             // fold into the single setting below.
-            bool hasOldShowOnDamage = TakeOrphan(O2, "Show on damage", out string oldShowOnDamage);
-            bool hasOldShowOnParry = TakeOrphan(O2, "Show on parry", out string oldShowOnParry);
+            bool hasOldShowOnDamage = TakeOrphan(EnemyBarsLayoutEnemyBars, "Show on damage", out string oldShowOnDamage);
+            bool hasOldShowOnParry = TakeOrphan(EnemyBarsLayoutEnemyBars, "Show on parry", out string oldShowOnParry);
             bool hasOldEnemyShowOnDamage = TakeOrphan("Enemy Health Bar", "Show on damage", out string oldEnemyShowOnDamage);
             _showOnDamage = Bind("05 - Visibility", "Reveal on hit or parry", true, "Show a creature's bar for 3 seconds after you hit it or parry its attack; each one restarts the timer. While revealed it also counts as hovered for the hover settings below.", null, null);
             if (hasOldShowOnDamage || hasOldShowOnParry || hasOldEnemyShowOnDamage)
             {
-                // The O2 damage key wins over the Enemy Health Bar one. The result is on if either
+                // The EnemyBarsLayoutEnemyBars damage key wins over the Enemy Health Bar one. The result is on if either
                 // old damage or parry was on. For example, damage false and parry true gives true.
                 // A missing value reads as false.
                 _showOnDamage.Value = IsTrue(hasOldShowOnDamage ? oldShowOnDamage : oldEnemyShowOnDamage) || IsTrue(oldShowOnParry);
@@ -105,15 +105,15 @@ namespace EnemyHudRework
             _farHover = Bind("05 - Visibility", "Show far creatures you look at", true, "A creature's bar also shows when you look at it from further away than the game shows bars (up to 50 m, as far as the game lets you look at creatures). It goes away again when you look away (after the hover delay).", null, null);
             _dynamicHp = Bind("05 - Visibility", "Creature HP numbers only on hover", false, "HP numbers only show on the creature you're looking at, or just hit or parried. Bosses always show theirs.", null, null);
             _playerDynamicHp = Bind("05 - Visibility", "Player HP numbers only on hover", false, "HP numbers on other players' bars only show on the player your crosshair is on.", null, null);
-            _dynamicMode = Bind("05 - Visibility", "Damage icons only on hover", false, "Damage type icons only show on the creature you're looking at, or just hit or parried. Bosses always show theirs. Works together with Limited mode.", null, null);
+            _dynamicIcons = Bind("05 - Visibility", "Damage icons only on hover", false, "Damage type icons only show on the creature you're looking at, or just hit or parried. Bosses always show theirs. Works together with Limited mode.", null, null);
             _enemyAimFade = Bind("05 - Visibility", "Fade creature nameplates unless hovered", false, "Dim creature nameplates to 10% unless you're looking at that creature, or just hit or parried it. Bosses always show fully.", null, null);
             _playerNameplateAimFade = Bind("05 - Visibility", "Fade player nameplates unless hovered", true, "Dim other players' nameplates to 10% unless your crosshair is on them.", null, null, "Player Health Bar", "Fade unfocused player nameplates");
 
             _order = 1000;
-            bool hasOldEnemyWeak = TakeOrphan(O3, "Enemy weaknesses", out string oldEnemyWeak);
-            bool hasOldEnemyResist = TakeOrphan(O3, "Enemy resistances", out string oldEnemyResist);
-            bool hasOldBossWeak = TakeOrphan(O3, "Boss weaknesses", out string oldBossWeak);
-            bool hasOldBossResist = TakeOrphan(O3, "Boss resistances", out string oldBossResist);
+            bool hasOldEnemyWeak = TakeOrphan(EnemyBarsLayoutWeaknessIcons, "Enemy weaknesses", out string oldEnemyWeak);
+            bool hasOldEnemyResist = TakeOrphan(EnemyBarsLayoutWeaknessIcons, "Enemy resistances", out string oldEnemyResist);
+            bool hasOldBossWeak = TakeOrphan(EnemyBarsLayoutWeaknessIcons, "Boss weaknesses", out string oldBossWeak);
+            bool hasOldBossResist = TakeOrphan(EnemyBarsLayoutWeaknessIcons, "Boss resistances", out string oldBossResist);
             bool hasOldWeakIcons = TakeOrphan("Enemy Health Bar", "Weakness icons", out string oldWeakIcons);
             bool hasOldResistIcons = TakeOrphan("Enemy Health Bar", "Resistance icons", out string oldResistIcons);
             // The old Limited mode shares this section and key but held true/false. A bool left in
@@ -136,7 +136,7 @@ namespace EnemyHudRework
             _enemyIconShow = Bind(SecWeak, "Nameplate icons", IconShow.Both, "Damage type icons at the right end of a nameplate's star row: weaknesses in color, resistances in faint gray. Read from the creature itself, so modded creatures work too.", null, null);
             _playerIcons = Bind(SecWeak, "Resistances for player nameplates", true, "Shows other players' damage type icons too, with the same settings as other nameplates: what their armor and status effects make them weak or resistant to. Limited mode doesn't apply to them, as they're there to help in multiplayer.", null, null);
             _bossIconShow = Bind(SecWeak, "Boss icons", IconShow.Both, "Damage type icons on boss bars: weaknesses left of the name, resistances right of it.", null, null);
-            // An old key that is missing counts as shown. The O3 key wins over the Enemy Health
+            // An old key that is missing counts as shown. The EnemyBarsLayoutWeaknessIcons key wins over the Enemy Health
             // Bar one when both exist.
             if (hasOldEnemyWeak || hasOldEnemyResist || hasOldWeakIcons || hasOldResistIcons)
             {
@@ -169,7 +169,7 @@ namespace EnemyHudRework
             _limitedDelay = Bind(SecTuning, "Limited mode delay", 0f, "How many seconds icons for a weapon you switched away from stay shown in Limited mode. 0 hides them right away.", new AcceptableValueRange<float>(0f, 3f), null);
 
             _order = 1000;
-            _syncStaggerForMultiplayer = Bind(SecSync, "Sync info", true, "Share what only your game knows with other players who have Enemy HUD: stagger, bubbles, status effects, critical hits and hit responses of creatures your game runs. Off keeps it all to yourself (and others won't see those for your creatures).", null, null, "Multiplayer", "SyncStaggerPercentage", "11 - Multiplayer", "Sync stagger");
+            _syncInfo = Bind(SecSync, "Sync info", true, "Share what only your game knows with other players who have Enemy HUD: stagger, bubbles, status effects, critical hits and hit responses of creatures your game runs. Off keeps it all to yourself (and others won't see those for your creatures).", null, null, "Multiplayer", "SyncStaggerPercentage", "11 - Multiplayer", "Sync stagger");
 
             _order = 1000;
             _debugBossHealthBar = Bind(SecDebug, "Test boss bar", false, "Show a test boss bar using your own character's health and resistances.", null, null, "Debug", "(Debug) Player boss health bar", "12 - Debug", "Test boss bar");
@@ -195,7 +195,7 @@ namespace EnemyHudRework
                 "DPS Meter", "Player DPS",
                 "Text", "DPS font size",
                 "Stagger Bar", "StarVerticalOffset",
-                O4, "Star row drop",
+                EnemyBarsLayoutStaggerBar, "Star row drop",
                 "Enemy Health Bar", "Weakness display",
                 "Enemy Health Bar", "Weakness ring",
                 "Enemy Health Bar", "Weakness hit flash",
@@ -209,12 +209,12 @@ namespace EnemyHudRework
                 "Stagger Bar", "Color",
                 "Stagger Bar", "Show recovery overlay",
                 "Boss Health Bar", "Double size",
-                O9, "Sync interval (seconds)",
-                O9, "Sync minimum change",
-                O7, "Health segments",
-                O7, "Boss DPS text size",
-                O4, "Hide on unstaggerable enemies",
-                O3, "Damage icons in tooltips",
+                EnemyBarsLayoutMultiplayer, "Sync interval (seconds)",
+                EnemyBarsLayoutMultiplayer, "Sync minimum change",
+                EnemyBarsLayoutAppearance, "Health segments",
+                EnemyBarsLayoutAppearance, "Boss DPS text size",
+                EnemyBarsLayoutStaggerBar, "Hide on unstaggerable enemies",
+                EnemyBarsLayoutWeaknessIcons, "Damage icons in tooltips",
                 "Stagger Bar", "Hide on unstaggerable enemies"
             };
             for (int i = 0; i + 1 < retired.Length; i += 2)
@@ -457,7 +457,7 @@ namespace EnemyHudRework
         {
             if (character != null && _states.TryGetValue(character, out EnemyUiState state) && state != null && state.Kind == HudKind.Enemy)
             {
-                KeepShownByGame(state, DamageShowSeconds);
+                KeepShownByGame(state, 3f);
             }
         }
 

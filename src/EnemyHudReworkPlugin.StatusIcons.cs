@@ -150,9 +150,9 @@ namespace EnemyHudRework
             float health = localPlayer.GetHealthPercentage();
             // The lookup runs once even if both bars come back null. DestroyDebugBossHud clears
             // the flag so a rebuilt hud searches again.
-            if (!_debugBossBarsLooked)
+            if (!_debugBossBarsSearched)
             {
-                _debugBossBarsLooked = true;
+                _debugBossBarsSearched = true;
                 Transform fastChild = _debugBossGui.transform.Find("Health/health_fast");
                 Transform slowChild = _debugBossGui.transform.Find("Health/health_slow");
                 _debugBossFast = fastChild != null ? fastChild.GetComponent<GuiBar>() : null;
@@ -276,7 +276,7 @@ namespace EnemyHudRework
 
             _debugBossNameSource = null;
             _debugBossFast = _debugBossSlow = null;
-            _debugBossBarsLooked = false;
+            _debugBossBarsSearched = false;
         }
 
         private GameObject GetHudGui(EnemyHud enemyHud, Character character, out object hudData)
@@ -305,7 +305,7 @@ namespace EnemyHudRework
                 return;
             }
 
-            RestorePlayerNameplateOpacity(state);
+            RestoreNameplateOpacity(state);
             DestroyCriticalOutline(state);
             DestroyWeaknessIcons(state);
             DestroyBossDps(state);
@@ -371,7 +371,7 @@ namespace EnemyHudRework
         /// <summary>
         /// Without a plugin instance, sync counts as on and values go to the ZDO.
         /// </summary>
-        private static bool SyncOn => Instance == null || Instance._syncStaggerForMultiplayer.Value;
+        private static bool SyncOn => Instance == null || Instance._syncInfo.Value;
 
         /// <summary>
         /// Sync off: values of a ZDO this client owns stay in the local stores, so nothing is sent.
@@ -798,8 +798,8 @@ namespace EnemyHudRework
 
             float slot = iconSize + Gap;
             int slotIndex = 0;
-            bool vector = _iconStyle.Value == IconStyle.GameIcons;
-            if (!vector)
+            bool gameIcons = _iconStyle.Value == IconStyle.GameIcons;
+            if (!gameIcons)
             {
                 LoadDamageSprites();
             }
@@ -810,7 +810,7 @@ namespace EnemyHudRework
                 Sprite sprite = null;
                 Sprite fill = null;
 
-                if (active && vector)
+                if (active && gameIcons)
                 {
                     if (StatusIcon[i] == null && ObjectDB.instance != null)
                     {
@@ -829,7 +829,7 @@ namespace EnemyHudRework
 
                 // Game icons need only the sprite; shape icons need both back and fill sprites,
                 // otherwise the slot is hidden.
-                active = active && sprite != null && (vector || fill != null);
+                active = active && sprite != null && (gameIcons || fill != null);
 
                 Image icon = ui.Icons[i];
                 // Icons are built lazily per status index. Fills[i] is created together with
@@ -863,20 +863,20 @@ namespace EnemyHudRework
                     continue;
                 }
 
-                Image stone = ui.Fills[i];
+                Image fillImage = ui.Fills[i];
 
                 icon.sprite = sprite;
-                icon.preserveAspect = vector;
+                icon.preserveAspect = gameIcons;
                 // Shape icons use a black back with the tinted fill drawn on top; game icons keep
                 // their own colours.
-                icon.color = vector ? Color.white : Color.black;
-                stone.enabled = !vector;
+                icon.color = gameIcons ? Color.white : Color.black;
+                fillImage.enabled = !gameIcons;
 
-                if (!vector)
+                if (!gameIcons)
                 {
-                    stone.sprite = fill;
-                    stone.color = _tintOf[StatusKind[i]];
-                    stone.rectTransform.sizeDelta = new Vector2(iconSize, iconSize) * BossIconToCap;
+                    fillImage.sprite = fill;
+                    fillImage.color = _tintOf[StatusKind[i]];
+                    fillImage.rectTransform.sizeDelta = new Vector2(iconSize, iconSize) * BossIconToCap;
                 }
 
                 RectTransform t = icon.rectTransform;
@@ -984,8 +984,8 @@ namespace EnemyHudRework
             }
 
             float scale = _hpFontScale.Value;
-            // A scale within SyncMinimumDelta of 1 counts as unchanged and is not reported.
-            if (Mathf.Abs(scale - 1f) < SyncMinimumDelta)
+            // A scale within 0.01 of 1 counts as unchanged and is not reported.
+            if (Mathf.Abs(scale - 1f) < 0.01f)
             {
                 return;
             }

@@ -138,7 +138,7 @@ namespace EnemyHudRework {
             public GameObject Gui;
             public object HudRecord;
             public bool HpDrawn;
-            public int HpA, HpB;
+            public int HpValue, HpMaxOrMode;
             public int HpLayout;
             public float HpLift;
             public string HpName;
@@ -154,9 +154,9 @@ namespace EnemyHudRework {
             public Bounds ClampBounds;
             public HudKind Kind;
             public bool IsDebug;
-            public CanvasGroup PlayerOpacityGroup;
-            public bool PlayerFadeGroupAdded;
-            public float PlayerOriginalAlpha = 1f;
+            public CanvasGroup OpacityGroup;
+            public bool FadeGroupAdded;
+            public float OriginalAlpha = 1f;
             /// <summary>
             /// Starts far below any game time, which begins at zero.
             /// </summary>

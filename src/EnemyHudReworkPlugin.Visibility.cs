@@ -38,7 +38,7 @@ namespace EnemyHudRework
             sample.SeenAt = now;
             // A hit only arms a 4 second window. The reveal happens later in
             // SampleHealthForVisibility or RecordDamage, and only if health is seen to drop by
-            // more than SyncMinimumDelta.
+            // more than 0.01.
             sample.PendingLocalHitUntil = now + 4f;
             if (!_pendingHits.Contains(target)) { _pendingHits.Add(target); }
         }
@@ -56,7 +56,7 @@ namespace EnemyHudRework
                 float currentHp = Mathf.Max(0f, character.GetHealth());
                 // A drop that leaves the enemy at 0 does not reveal, so killing blows never pop a
                 // nameplate.
-                if (currentHp > 0f && sample.LastHp - currentHp > SyncMinimumDelta)
+                if (currentHp > 0f && sample.LastHp - currentHp > 0.01f)
                 {
                     RememberTrailBeforeHit(sample, character, sample.LastHp, currentHp, now);
                     // -999 disarms the pending window so this hit is not confirmed twice.
@@ -75,16 +75,16 @@ namespace EnemyHudRework
         {
             if (_healthSamples.Count == 0) { return; }
             // Keys are collected first because the dictionary cannot be changed while it is being
-            // enumerated. _missingSamples is also reused by ShowCriticalHit.
-            _missingSamples.Clear();
+            // enumerated. _staleCharacters is also reused by ShowCriticalHit.
+            _staleCharacters.Clear();
             foreach (KeyValuePair<Character, HealthSample> pair in _healthSamples)
             {
                 HealthSample sample = pair.Value;
                 // A sample is kept while any of its three windows is still open. Entries for
                 // destroyed characters compare equal to null and are dropped too.
-                if (pair.Key == null || (now >= sample.ShowUntil && now >= sample.ParryUntil && now > sample.PendingLocalHitUntil)) { _missingSamples.Add(pair.Key); }
+                if (pair.Key == null || (now >= sample.ShowUntil && now >= sample.ParryUntil && now > sample.PendingLocalHitUntil)) { _staleCharacters.Add(pair.Key); }
             }
-            foreach (Character character in _missingSamples) { _healthSamples.Remove(character); }
+            foreach (Character character in _staleCharacters) { _healthSamples.Remove(character); }
         }
 
         private void OnShowOnDamageChanged()
@@ -130,9 +130,9 @@ namespace EnemyHudRework
 
         private void RecordDamage(Character c, float previousHp, float currentHp)
         {
-            // Ignores drops of SyncMinimumDelta or less, heals, and hits that bring health to 0 or
+            // Ignores drops of 0.01 or less, heals, and hits that bring health to 0 or
             // below.
-            if (!IsOrdinaryEnemy(c) || _showOnDamage == null || !_showOnDamage.Value || currentHp <= 0f || currentHp >= previousHp - SyncMinimumDelta) { return; }
+            if (!IsOrdinaryEnemy(c) || _showOnDamage == null || !_showOnDamage.Value || currentHp <= 0f || currentHp >= previousHp - 0.01f) { return; }
             PruneSamples(Time.unscaledTime);
             HealthSample sample;
             if (!_healthSamples.TryGetValue(c, out sample))
@@ -193,9 +193,9 @@ namespace EnemyHudRework
             float now = Time.unscaledTime;
             if (_lastCriticalHits.Count > 0)
             {
-                _missingSamples.Clear();
-                foreach (KeyValuePair<Character, float> pair in _lastCriticalHits) { if (pair.Key == null || pair.Value <= now) { _missingSamples.Add(pair.Key); } }
-                foreach (Character staleCharacter in _missingSamples) { _lastCriticalHits.Remove(staleCharacter); }
+                _staleCharacters.Clear();
+                foreach (KeyValuePair<Character, float> pair in _lastCriticalHits) { if (pair.Key == null || pair.Value <= now) { _staleCharacters.Add(pair.Key); } }
+                foreach (Character staleCharacter in _staleCharacters) { _lastCriticalHits.Remove(staleCharacter); }
             }
             // This stores the time the flash ends, not when it starts. Stale entries are pruned
             // above only when a new crit arrives.
@@ -270,9 +270,9 @@ namespace EnemyHudRework
             if (state.ClampKnown)
             {
                 Bounds cached = state.ClampBounds;
-                // Scale is floored at SyncMinimumDelta so a zero or negative scale cannot collapse
+                // Scale is floored at 0.01 so a zero or negative scale cannot collapse
                 // the bounds.
-                float left = Mathf.Max(SyncMinimumDelta, Mathf.Abs(scale.x)), up = Mathf.Max(SyncMinimumDelta, Mathf.Abs(scale.y));
+                float left = Mathf.Max(0.01f, Mathf.Abs(scale.x)), up = Mathf.Max(0.01f, Mathf.Abs(scale.y));
                 // Fast path: if the previously measured bounds sit more than 96px inside every
                 // edge at the current scale, no clamp can apply and the bounds are not measured
                 // again.
@@ -280,7 +280,7 @@ namespace EnemyHudRework
             }
             Bounds bounds = RectTransformUtility.CalculateRelativeRectTransformBounds(state.Gui.transform, state.Gui.transform);
             state.ClampBounds = bounds; state.ClampKnown = true;
-            float scaleX = Mathf.Max(SyncMinimumDelta, Mathf.Abs(scale.x)), scaleY = Mathf.Max(SyncMinimumDelta, Mathf.Abs(scale.y));
+            float scaleX = Mathf.Max(0.01f, Mathf.Abs(scale.x)), scaleY = Mathf.Max(0.01f, Mathf.Abs(scale.y));
             // Keeps an 8px margin. For example, with width 1920, bounds x from -100 to 100 and
             // scale 1, x is clamped to the range 108 to 1812.
             float minX = 8f - bounds.min.x * scaleX, maxX = Screen.width - 8f - bounds.max.x * scaleX;
@@ -289,7 +289,7 @@ namespace EnemyHudRework
             if (maxX < minX) { minX = maxX = Screen.width * 0.5f; }
             if (maxY < minY) { minY = maxY = Screen.height * 0.5f; }
             float clampedX = Mathf.Clamp(screen.x, minX, maxX), clampedY = Mathf.Clamp(screen.y, minY, maxY);
-            if (!_reportedViewportClamp && (Mathf.Abs(clampedX - screen.x) > SyncMinimumDelta || Mathf.Abs(clampedY - screen.y) > SyncMinimumDelta)) { Logger.LogInfo("Visibility: off-screen enemy nameplate clamped to viewport."); _reportedViewportClamp = true; }
+            if (!_reportedViewportClamp && (Mathf.Abs(clampedX - screen.x) > 0.01f || Mathf.Abs(clampedY - screen.y) > 0.01f)) { Logger.LogInfo("Visibility: off-screen enemy nameplate clamped to viewport."); _reportedViewportClamp = true; }
             state.Gui.transform.position = new Vector3(clampedX, clampedY, screen.z);
         }
 
@@ -308,7 +308,7 @@ namespace EnemyHudRework
                 Vector3 top = Utils.WorldToScreenPointScaled(cam, c.GetTopPoint());
                 // When the top point is behind the camera, a new plate is made only if the centre
                 // is on screen.
-                if (top.z <= 0f) { Vector3 c2 = Utils.WorldToScreenPointScaled(cam, c.GetCenterPoint()); if (c2.z <= 0f || c2.x < 0f || c2.x > Screen.width || c2.y < 0f || c2.y > Screen.height) { continue; } }
+                if (top.z <= 0f) { Vector3 center = Utils.WorldToScreenPointScaled(cam, c.GetCenterPoint()); if (center.z <= 0f || center.x < 0f || center.x > Screen.width || center.y < 0f || center.y > Screen.height) { continue; } }
                 if (EnemyHudShowHudMethod == null) { continue; }
                 // The shared argument array is cleared after the call so it does not keep the
                 // character alive.
@@ -472,7 +472,7 @@ namespace EnemyHudRework
             {
                 // Only kinds that are shown and classified are flashed. The Flashing flag keeps a
                 // state from being added to _flashingIcons more than once.
-                if ((mask & (1 << k)) == 0 || !w.Show[k] || w.Kind[k] == 0) { continue; }
+                if ((mask & (1 << k)) == 0 || !w.Show[k] || w.RankOf[k] == 0) { continue; }
                 w.FlashStart[k] = t;
                 if (!w.Flashing) { w.Flashing = true; _flashingIcons.Add(state); }
             }
@@ -502,8 +502,8 @@ namespace EnemyHudRework
                         // idle.
                         if (a <= 0f || slot == null) { w.FlashStart[k] = -1f; if (slot != null) { slot.rectTransform.localScale = Vector3.one; } w.Dirty = true; continue; }
                         any = true;
-                        bool weak = w.Kind[k] > 0;
-                        Color tint = IconTint(k, w.Kind[k]);
+                        bool weak = w.RankOf[k] > 0;
+                        Color tint = IconTint(k, w.RankOf[k]);
                         if (gameIcons)
                         {
                             Color dimmed = weak ? Color.white : tint;

@@ -40,7 +40,7 @@ namespace EnemyHudRework
         private ConfigEntry<bool> _transparentBackground;
         private ConfigEntry<float> _starRowHeight;
         private const float StarRowHeightDefault = -2f;
-        private ConfigEntry<bool> _syncStaggerForMultiplayer;
+        private ConfigEntry<bool> _syncInfo;
         private const float SyncInterval = 0.1f;
         private const float SyncMinimumDelta = 0.01f;
         private const float FadedAlpha = 0.1f;
@@ -49,7 +49,7 @@ namespace EnemyHudRework
         private string _debugBossNameSource;
         private GuiBar _debugBossFast;
         private GuiBar _debugBossSlow;
-        private bool _debugBossBarsLooked;
+        private bool _debugBossBarsSearched;
 
         private const float DpsTimeoutSeconds = 3f;
         private const float DpsMinimumWindowSeconds = 1f;
@@ -74,41 +74,41 @@ namespace EnemyHudRework
         private const string SecBoss = "03 - Boss Bar";
         private const string SecStagger = "04 - Custom Bars";
         private const string SecFocus = "05 - Visibility";
-        private const string O1 = "01 - General";
-        private const string O2 = "02 - Enemy Bars";
-        private const string O3 = "03 - Weakness Icons";
-        private const string O4 = "04 - Stagger Bar";
-        private const string O5 = "05 - Boss Bar";
-        private const string O6 = "06 - Player Nameplates";
-        private const string O7 = "07 - Appearance";
-        private const string O8 = "08 - Damage Icons";
-        private const string O9 = "09 - Multiplayer";
-        private const string O10 = "10 - Debug";
-        private const string O11 = "11 - Hit Predictions";
-        private const string O12 = "12 - Bubble Bar";
-        private const string L3 = "03 - Visibility";
-        private const string L4 = "04 - Focus";
-        private const string L5 = "05 - Damage Icons";
-        private const string L6 = "06 - Icon Shapes and Colors";
-        private const string L7 = "07 - Stagger Bar";
-        private const string L8 = "08 - Boss Bar";
-        private const string L9 = "09 - Player Nameplates";
-        private const string L10 = "10 - Hit Predictions";
-        private const string L11 = "11 - Fine Tuning";
-        private const string K2 = "02 - Creature Bars";
-        private const string K3 = "03 - Modded Bars";
-        private const string K4 = "04 - Visibility";
-        private const string K5 = "05 - Focus";
-        private const string K7 = "07 - Boss Bar";
-        private const string K8 = "08 - Player Nameplates";
-        private const string K9 = "09 - Hit Predictions";
-        private const string K10 = "10 - Icon Shapes and Colors";
-        private const string K11 = "11 - Fine Tuning";
-        private const string K12 = "12 - Multiplayer";
-        private const string K13 = "13 - Debug";
-        private const string M2 = "02 - In-World Nameplates";
-        private const string M3 = "03 - HUD";
-        private const string M5 = "05 - Visibility";
+        private const string EnemyBarsLayoutGeneral = "01 - General";
+        private const string EnemyBarsLayoutEnemyBars = "02 - Enemy Bars";
+        private const string EnemyBarsLayoutWeaknessIcons = "03 - Weakness Icons";
+        private const string EnemyBarsLayoutStaggerBar = "04 - Stagger Bar";
+        private const string EnemyBarsLayoutBossBar = "05 - Boss Bar";
+        private const string EnemyBarsLayoutPlayerNameplates = "06 - Player Nameplates";
+        private const string EnemyBarsLayoutAppearance = "07 - Appearance";
+        private const string EnemyBarsLayoutDamageIcons = "08 - Damage Icons";
+        private const string EnemyBarsLayoutMultiplayer = "09 - Multiplayer";
+        private const string EnemyBarsLayoutDebug = "10 - Debug";
+        private const string EnemyBarsLayoutHitPredictions = "11 - Hit Predictions";
+        private const string EnemyBarsLayoutBubbleBar = "12 - Bubble Bar";
+        private const string FocusLayoutVisibility = "03 - Visibility";
+        private const string FocusLayoutFocus = "04 - Focus";
+        private const string FocusLayoutDamageIcons = "05 - Damage Icons";
+        private const string FocusLayoutIconColors = "06 - Icon Shapes and Colors";
+        private const string FocusLayoutStaggerBar = "07 - Stagger Bar";
+        private const string FocusLayoutBossBar = "08 - Boss Bar";
+        private const string FocusLayoutPlayerNameplates = "09 - Player Nameplates";
+        private const string FocusLayoutHitPredictions = "10 - Hit Predictions";
+        private const string FocusLayoutFineTuning = "11 - Fine Tuning";
+        private const string CreatureBarsLayoutCreatureBars = "02 - Creature Bars";
+        private const string CreatureBarsLayoutModdedBars = "03 - Modded Bars";
+        private const string CreatureBarsLayoutVisibility = "04 - Visibility";
+        private const string CreatureBarsLayoutFocus = "05 - Focus";
+        private const string CreatureBarsLayoutBossBar = "07 - Boss Bar";
+        private const string CreatureBarsLayoutPlayerNameplates = "08 - Player Nameplates";
+        private const string CreatureBarsLayoutHitPredictions = "09 - Hit Predictions";
+        private const string CreatureBarsLayoutIconColors = "10 - Icon Shapes and Colors";
+        private const string CreatureBarsLayoutFineTuning = "11 - Fine Tuning";
+        private const string CreatureBarsLayoutMultiplayer = "12 - Multiplayer";
+        private const string CreatureBarsLayoutDebug = "13 - Debug";
+        private const string InWorldLayoutNameplates = "02 - In-World Nameplates";
+        private const string InWorldLayoutHud = "03 - HUD";
+        private const string InWorldLayoutVisibility = "05 - Visibility";
         private int _order;
         private static FieldInfo _hoverTimerField;
         private ConfigEntry<bool> _otherEffects;
@@ -173,7 +173,7 @@ namespace EnemyHudRework
         private ConfigEntry<bool> _playerIcons;
         private ConfigEntry<WeaponFocus> _limitedMode;
         private const float HighlightSize = 1.1f;
-        private ConfigEntry<bool> _dynamicMode;
+        private ConfigEntry<bool> _dynamicIcons;
         private ConfigEntry<float> _dynamicDelay;
         private ConfigEntry<float> _limitedDelay;
         private int _limitedNow;
@@ -455,7 +455,7 @@ namespace EnemyHudRework
             string old;
             // A value from the older single "Bubble bars" setting is split into the two switches:
             // "Both" turns on both, "Nameplates" or "Hud" one each.
-            if (TakeOrphan(O2, "Bubble bars", out old) && old != null)
+            if (TakeOrphan(EnemyBarsLayoutEnemyBars, "Bubble bars", out old) && old != null)
             {
                 old = old.Trim();
                 _bubbleWorld.Value = old == "Both" || old == "Nameplates";
@@ -574,7 +574,8 @@ namespace EnemyHudRework
             if (man == null) return null;
             foreach (StatusEffect se in man.GetStatusEffects())
             {
-                if (se is SE_Shield shield) return shield;
+                SE_Shield shield = se as SE_Shield;
+                if (shield != null) return shield;
             }
             return null;
         }

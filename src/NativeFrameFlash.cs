@@ -89,53 +89,53 @@ namespace EnemyHudRework
             {
                 return; // unsized frame -- keep last good geometry
             }
-            float hm = 0f, hn = 0f, vm = 0f, vn = 0f;
+            float leftInset = 0f, rightInset = 0f, bottomInset = 0f, topInset = 0f;
             var track = FindTrack(frame);
             if (track != null)
             {
                 // Track bounds in frame-local space.
-                var b = RectTransformUtility.CalculateRelativeRectTransformBounds(frame, track);
+                var trackBounds = RectTransformUtility.CalculateRelativeRectTransformBounds(frame, track);
                 // Margins of the track inside the frame, clamped per side to 40% of the frame's
                 // extent. A track that overhangs the frame gives 0 on that side.
-                hm = Mathf.Clamp(b.min.x - r.xMin, 0f, r.width * 0.4f);
-                hn = Mathf.Clamp(r.xMax - b.max.x, 0f, r.width * 0.4f);
-                vm = Mathf.Clamp(b.min.y - r.yMin, 0f, r.height * 0.4f);
-                vn = Mathf.Clamp(r.yMax - b.max.y, 0f, r.height * 0.4f);
+                leftInset = Mathf.Clamp(trackBounds.min.x - r.xMin, 0f, r.width * 0.4f);
+                rightInset = Mathf.Clamp(r.xMax - trackBounds.max.x, 0f, r.width * 0.4f);
+                bottomInset = Mathf.Clamp(trackBounds.min.y - r.yMin, 0f, r.height * 0.4f);
+                topInset = Mathf.Clamp(r.yMax - trackBounds.max.y, 0f, r.height * 0.4f);
             }
             // Fallback padding scales with frame height but stays within 2..5. Height 10 gives
             // 2.8, height 30 gives 5, height 5 gives 2.
             var pad = Mathf.Clamp(r.height * 0.28f, 2f, 5f);
             // A margin under 0.45 counts as no usable gap. The sprite border or the padding is
             // used instead, whichever is larger.
-            if (hm < 0.45f)
+            if (leftInset < 0.45f)
             {
-                hm = Mathf.Max(SpriteInset(frame, true, false), pad);
+                leftInset = Mathf.Max(SpriteInset(frame, true, false), pad);
             }
-            if (hn < 0.45f)
+            if (rightInset < 0.45f)
             {
-                hn = Mathf.Max(SpriteInset(frame, true, true), pad);
+                rightInset = Mathf.Max(SpriteInset(frame, true, true), pad);
             }
-            if (vm < 0.45f)
+            if (bottomInset < 0.45f)
             {
-                vm = Mathf.Max(SpriteInset(frame, false, false), pad);
+                bottomInset = Mathf.Max(SpriteInset(frame, false, false), pad);
             }
-            if (vn < 0.45f)
+            if (topInset < 0.45f)
             {
-                vn = Mathf.Max(SpriteInset(frame, false, true), pad);
+                topInset = Mathf.Max(SpriteInset(frame, false, true), pad);
             }
             // The final cap of 32% per side keeps opposite strips from meeting. The side strips
             // keep at least 36% of the height, so their computed height stays positive. For
             // example, width 100 with a sprite inset of 50 ends at 32.
-            hm = Mathf.Min(hm, r.width * 0.32f);
-            hn = Mathf.Min(hn, r.width * 0.32f);
-            vm = Mathf.Min(vm, r.height * 0.32f);
-            vn = Mathf.Min(vn, r.height * 0.32f);
+            leftInset = Mathf.Min(leftInset, r.width * 0.32f);
+            rightInset = Mathf.Min(rightInset, r.width * 0.32f);
+            bottomInset = Mathf.Min(bottomInset, r.height * 0.32f);
+            topInset = Mathf.Min(topInset, r.height * 0.32f);
             // The top and bottom strips span the full width. The left and right strips fill only
             // the height between them, so corners are covered once.
-            SetEdge(top, 0f, r.height - vn, r.width, vn);
-            SetEdge(bottom, 0f, 0f, r.width, vm);
-            SetEdge(left, 0f, vm, hm, r.height - vn - vm);
-            SetEdge(right, r.width - hn, vm, hn, r.height - vn - vm);
+            SetEdge(top, 0f, r.height - topInset, r.width, topInset);
+            SetEdge(bottom, 0f, 0f, r.width, bottomInset);
+            SetEdge(left, 0f, bottomInset, leftInset, r.height - topInset - bottomInset);
+            SetEdge(right, r.width - rightInset, bottomInset, rightInset, r.height - topInset - bottomInset);
         }
     }
 }
