@@ -263,7 +263,6 @@ namespace EnemyHudRework
             _hudBubbleGroup.alpha = 0f;
             _hudBubbleGroup.interactable = false;
             _hudBubbleGroup.blocksRaycasts = false;
-            _hudBubble = rect;
             _hudBubbleAlpha = 0f;
             bar.SetActive(false);
 

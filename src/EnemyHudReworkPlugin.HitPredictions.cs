@@ -61,11 +61,11 @@ namespace EnemyHudRework
             {
                 ui.View = character.GetComponent<ZNetView>();
             }
-            ZDO character_zdo = ui.View != null && ui.View.IsValid() ? ui.View.GetZDO() : null;
-            uint version = character_zdo != null ? SharedRevision(character_zdo) : 0u;
+            ZDO characterZdo = ui.View != null && ui.View.IsValid() ? ui.View.GetZDO() : null;
+            uint version = characterZdo != null ? SharedRevision(characterZdo) : 0u;
             // When the ZDO revision and the locally derived inputs match the last pass, nothing is
             // read from the character. This needs a ZDO; without one it always falls through.
-            if (ui.Version == _predictionVersion && character_zdo != null && version == ui.Revision &&
+            if (ui.Version == _predictionVersion && characterZdo != null && version == ui.Revision &&
                 ui.Stagger == stagger && ui.Staggering == staggering && ui.Enemy == isEnemy)
             {
                 if (fadeChanged)
@@ -80,9 +80,9 @@ namespace EnemyHudRework
             float characterMax = character.GetMaxHealth();
             BaseAI ai = character.GetBaseAI();
             bool alerted = ai != null && ai.IsAlerted();
-            bool bubbled = HasBubble(character_zdo);
-            float bubbleMax = bubbled ? GetShared(character_zdo, BubbleMaxKey, 0f) : 0f;
-            float bubbleTaken = bubbled ? GetShared(character_zdo, BubbleDamageKey, 0f) : 0f;
+            bool bubbled = HasBubble(characterZdo);
+            float bubbleMax = bubbled ? GetShared(characterZdo, BubbleMaxKey, 0f) : 0f;
+            float bubbleTaken = bubbled ? GetShared(characterZdo, BubbleDamageKey, 0f) : 0f;
             // The revision moved but every value the overlays depend on is unchanged, so only a
             // pending fade needs applying.
             if (ui.Version == _predictionVersion && ui.Health == characterHealth && ui.MaxHealth == characterMax &&
@@ -125,7 +125,7 @@ namespace EnemyHudRework
             // Shown only when the hit lowers the bar fraction, which also hides it when the
             // predicted hit is zero.
             ui.HealthShown = predicting && fast != null && healthNow > healthAfter;
-            if (ui.HealthShown == true)
+            if (ui.HealthShown)
             {
                 Image bar = null;
                 Color color;
@@ -149,7 +149,7 @@ namespace EnemyHudRework
             }
             // No stagger ghost while already staggering, or without a stagger bar (stagger is -1).
             ui.StaggerShown = predicting && stagger >= 0f && !staggering && predictedStagger > 0f && state.StaggerFast != null;
-            if (ui.StaggerShown == true)
+            if (ui.StaggerShown)
             {
                 // The ghost extends the stagger fill from its current value toward the predicted
                 // total and sits below the fill, not on top.
@@ -257,7 +257,7 @@ namespace EnemyHudRework
                     return;
                 }
             }
-            Image look_bar = look != null ? look : bar.GetComponent<Image>();
+            Image lookBar = look != null ? look : bar.GetComponent<Image>();
             if (img == null)
             {
                 GameObject go = new GameObject(onTop ? "WireHitPrediction" : "WireStaggerPrediction",
@@ -280,34 +280,34 @@ namespace EnemyHudRework
                 // beneath.
                 img.raycastTarget = false;
             }
-            if (look_bar != null)
+            if (lookBar != null)
             {
-                if (img.sprite != look_bar.sprite)
+                if (img.sprite != lookBar.sprite)
                 {
-                    img.sprite = look_bar.sprite;
+                    img.sprite = lookBar.sprite;
                 }
-                if (img.type != look_bar.type)
+                if (img.type != lookBar.type)
                 {
-                    img.type = look_bar.type;
+                    img.type = lookBar.type;
                 }
-                if (img.material != look_bar.material)
+                if (img.material != lookBar.material)
                 {
-                    img.material = look_bar.material;
+                    img.material = lookBar.material;
                 }
-                img.pixelsPerUnitMultiplier = look_bar.pixelsPerUnitMultiplier;
+                img.pixelsPerUnitMultiplier = lookBar.pixelsPerUnitMultiplier;
             }
             RectTransform rect = img.rectTransform;
             // The anchors span from to to across the track and sizeDelta.x is 0, so the width is
             // exactly that span. The height is copied from the fill.
-            Vector2 anchor_min = new Vector2(from, 0.5f);
-            Vector2 anchor_max = new Vector2(to, 0.5f);
-            if (rect.anchorMin != anchor_min)
+            Vector2 anchorMin = new Vector2(from, 0.5f);
+            Vector2 anchorMax = new Vector2(to, 0.5f);
+            if (rect.anchorMin != anchorMin)
             {
-                rect.anchorMin = anchor_min;
+                rect.anchorMin = anchorMin;
             }
-            if (rect.anchorMax != anchor_max)
+            if (rect.anchorMax != anchorMax)
             {
-                rect.anchorMax = anchor_max;
+                rect.anchorMax = anchorMax;
             }
             Vector2 size = new Vector2(0f, bar.sizeDelta.y);
             if (rect.sizeDelta != size)
@@ -341,12 +341,12 @@ namespace EnemyHudRework
             {
                 return PlayerRested;
             }
-            string raw_name = effect.name ?? string.Empty;
-            if (raw_name.StartsWith("GP_", StringComparison.OrdinalIgnoreCase))
+            string rawName = effect.name ?? string.Empty;
+            if (rawName.StartsWith("GP_", StringComparison.OrdinalIgnoreCase))
             {
                 return PlayerPower;
             }
-            if (raw_name.StartsWith("Potion_", StringComparison.OrdinalIgnoreCase))
+            if (rawName.StartsWith("Potion_", StringComparison.OrdinalIgnoreCase))
             {
                 // Potions with m_cooldownIcon go to group 3 and the rest to group 2. Each group
                 // rotates separately.
@@ -643,9 +643,9 @@ namespace EnemyHudRework
             {
                 return;
             }
-            bool player_plate = state.Kind == HudKind.Player;
+            bool playerPlate = state.Kind == HudKind.Player;
             bool enabled = state.Character != localPlayer && !state.IsDebug &&
-                           (player_plate ? _playerNameplateAimFade.Value : _enemyAimFade.Value);
+                           (playerPlate ? _playerNameplateAimFade.Value : _enemyAimFade.Value);
             if (!enabled && state.OpacityGroup == null)
             {
                 return;
@@ -659,8 +659,8 @@ namespace EnemyHudRework
                 state.FadeGroupAdded = existing == null;
                 state.OriginalAlpha = existing != null ? existing.alpha : 1f;
             }
-            CanvasGroup target_group = state.OpacityGroup;
-            if (target_group == null)
+            CanvasGroup targetGroup = state.OpacityGroup;
+            if (targetGroup == null)
             {
                 return;
             }
@@ -670,16 +670,16 @@ namespace EnemyHudRework
                 RestoreNameplateOpacity(state);
                 return;
             }
-            bool show = player_plate
+            bool show = playerPlate
                 ? AimedAtRecently(state)
                 : LookedAtRecently(state.Character, _dynamicHpDelay.Value) || ForceShowOnDamage(state.Character) ||
                   HasNativeHoverVisibility(state) ||
                   (_farHover != null && _farHover.Value && LookedAtRecently(state.Character, _lookAwayDelay.Value));
             // The dimmed alpha is the remembered alpha scaled by FadedAlpha.
             float wanted = show ? state.OriginalAlpha : state.OriginalAlpha * FadedAlpha;
-            if (target_group.alpha != wanted)
+            if (targetGroup.alpha != wanted)
             {
-                target_group.alpha = wanted;
+                targetGroup.alpha = wanted;
             }
             SetTrailsHidden(state, !show);
         }
@@ -703,10 +703,10 @@ namespace EnemyHudRework
                     {
                         continue;
                     }
-                    bool bubble_bar = state.Bubble != null && state.Bubble.Root != null &&
+                    bool bubbleBar = state.Bubble != null && state.Bubble.Root != null &&
                                       child.transform.IsChildOf(state.Bubble.Root.transform);
-                    bool health_decay = state.HealthRect != null && child.transform.parent == state.HealthRect;
-                    if (!bubble_bar && !health_decay)
+                    bool healthDecay = state.HealthRect != null && child.transform.parent == state.HealthRect;
+                    if (!bubbleBar && !healthDecay)
                     {
                         continue;
                     }
@@ -716,7 +716,7 @@ namespace EnemyHudRework
                         mask = child.gameObject.AddComponent<RectMask2D>();
                     }
                     mask.enabled = false;
-                    found.Add(new TrailClip{Mask = mask, Bubble = bubble_bar});
+                    found.Add(new TrailClip{Mask = mask, Bubble = bubbleBar});
                 }
                 state.Trails = found.ToArray();
             }
@@ -741,15 +741,15 @@ namespace EnemyHudRework
             }
             float current = state.Character != null ? state.Character.GetHealth() : 0f;
             float max = state.Character != null ? state.Character.GetMaxHealth() : 1f;
-            float fraction_now = max > 0f ? Mathf.Clamp01(current / max) : 0f;
-            float bubble_now = state.BubbleMax > 0f ? Mathf.Clamp01((state.BubbleMax - state.BubbleDamage) / state.BubbleMax) : 0f;
+            float fractionNow = max > 0f ? Mathf.Clamp01(current / max) : 0f;
+            float bubbleNow = state.BubbleMax > 0f ? Mathf.Clamp01((state.BubbleMax - state.BubbleDamage) / state.BubbleMax) : 0f;
             foreach (TrailClip clip in state.Trails)
             {
                 if (clip.Mask == null)
                 {
                     continue;
                 }
-                float fraction = clip.Bubble ? bubble_now : fraction_now;
+                float fraction = clip.Bubble ? bubbleNow : fractionNow;
                 if (fraction == clip.Shown && clip.Layout == LayoutVersion)
                 {
                     continue;

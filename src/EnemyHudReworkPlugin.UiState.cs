@@ -169,7 +169,7 @@ namespace EnemyHudRework {
             public float HideTimer = 1f;
             public TrailClip[] Trails;
             public bool TrailsHidden;
-            public UnityEngine.UI.Graphic NameGraphic;
+            public Graphic NameGraphic;
             public TMP_Text NameText;
             public RectTransform NameRect;
             public Vector2 NameOriginalPosition;
@@ -181,7 +181,7 @@ namespace EnemyHudRework {
             public RectTransform HealthValueRect;
             public float HealthValueBaseFontSize;
             public GameObject AlertedIcon, AwareIcon;
-            public UnityEngine.UI.Graphic[] IconGraphics;
+            public Graphic[] IconGraphics;
             public bool IconsHidden;
             public RectTransform HealthRect;
             public Vector2 HealthOriginalPosition;
@@ -204,10 +204,10 @@ namespace EnemyHudRework {
             public bool HasLevel2, HasLevel3;
             public RectTransform IconRow;
             public Vector2 IconRowOriginal;
-            public UnityEngine.UI.Image RecoveryOverlay;
+            public Image RecoveryOverlay;
             public Animator StaggerAnimator;
             public float StaggerEnd, StaggerChecked;
-            public UnityEngine.UI.Image HealthBkg, StaggerBkg;
+            public Image HealthBkg, StaggerBkg;
             public int BkgApplied = -1;
             public Color HealthBkgOriginal, StaggerBkgOriginal;
             public GuiBar BossFastBar;
@@ -222,13 +222,13 @@ namespace EnemyHudRework {
             public GameObject Root;
             public RectTransform Rect;
             public GuiBar Fast, Slow;
-            public UnityEngine.UI.Image Frame;
+            public Image Frame;
             public Color FrameOriginal;
         }
 
         sealed class NativePalette {
-            public UnityEngine.UI.Image HealthFrame;
-            public UnityEngine.UI.Image StaggerFrame;
+            public Image HealthFrame;
+            public Image StaggerFrame;
             public Color HealthFrameOriginal;
             public Color StaggerFrameOriginal;
         }
@@ -359,10 +359,10 @@ namespace EnemyHudRework {
             PauseSpeed = AccessTools.FieldRefAccess<CharacterAnimEvent,
                 float>("m_pauseSpeed");
         static readonly int StaggerTag = ZSyncAnimation.GetHash("stagger");
-        static readonly UnityEngine.Color StaggerQuiet =
-            new UnityEngine.Color(0.5f, 0.5f, 0.5f, 1f);
-        static readonly UnityEngine.Color StaggerLoud =
-            new UnityEngine.Color(0.3759732f, 0.659875f, 0.8970588f, 1f);
+        static readonly Color StaggerQuiet =
+            new Color(0.5f, 0.5f, 0.5f, 1f);
+        static readonly Color StaggerLoud =
+            new Color(0.3759732f, 0.659875f, 0.8970588f, 1f);
 
         static readonly AccessTools.FieldRef<Humanoid, Attack>
             CurrentAttack = AccessTools.FieldRefAccess<Humanoid,
